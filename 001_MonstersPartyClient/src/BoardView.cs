@@ -26,14 +26,14 @@ namespace MonstersParty.Client
         public static Color TypeColor(SpaceType t) => t switch
         {
             SpaceType.Start        => new Color(0.95f, 0.95f, 0.95f),
-            SpaceType.BlueArrow    => new Color(0.20f, 0.45f, 0.95f),
-            SpaceType.RedArrow     => new Color(0.90f, 0.20f, 0.20f),
-            SpaceType.MonsterEvent => new Color(0.30f, 0.80f, 0.35f),
-            SpaceType.Lucky        => new Color(0.95f, 0.75f, 0.15f),
+            SpaceType.Blue         => new Color(0.20f, 0.45f, 0.95f),
+            SpaceType.Red          => new Color(0.90f, 0.20f, 0.20f),
+            SpaceType.Event        => new Color(0.30f, 0.80f, 0.35f),
+            SpaceType.Chance       => new Color(0.95f, 0.75f, 0.15f),
             SpaceType.Boss         => new Color(0.25f, 0.08f, 0.35f),
             SpaceType.Bank         => new Color(0.95f, 0.55f, 0.15f),
             SpaceType.Star         => new Color(1.00f, 0.95f, 0.45f),
-            SpaceType.Switch       => new Color(0.35f, 1.00f, 0.70f),
+            SpaceType.Lever        => new Color(0.35f, 1.00f, 0.70f),
             SpaceType.Shop         => new Color(0.75f, 0.35f, 1.00f),
             _                      => Color.gray,
         };
@@ -41,14 +41,14 @@ namespace MonstersParty.Client
         public static string TypeLabel(SpaceType t) => t switch
         {
             SpaceType.Start        => "Início",
-            SpaceType.BlueArrow    => "Azul (+3)",
-            SpaceType.RedArrow     => "Vermelha (−3)",
-            SpaceType.MonsterEvent => "Evento",
-            SpaceType.Lucky        => "Sorte",
+            SpaceType.Blue         => "Azul (+3)",
+            SpaceType.Red          => "Vermelha (−3)",
+            SpaceType.Event        => "Evento",
+            SpaceType.Chance       => "Sorte",
             SpaceType.Boss         => "Chefe",
             SpaceType.Bank         => "Banco",
             SpaceType.Star         => "Estrela",
-            SpaceType.Switch       => "Alavanca (ponte)",
+            SpaceType.Lever        => "Alavanca (ponte)",
             SpaceType.Shop         => "Loja do Corvo",
             _                      => t.ToString(),
         };
@@ -173,7 +173,7 @@ namespace MonstersParty.Client
                     case SpaceType.Bank:
                         Prop("chest", pos + outward, 0.8f, Yaw(outward));
                         break;
-                    case SpaceType.Lucky:
+                    case SpaceType.Chance:
                         Prop("wheel", pos + outward, 0.8f, Yaw(outward));
                         break;
                     case SpaceType.Shop:
@@ -193,7 +193,7 @@ namespace MonstersParty.Client
                             bob.Bob = 0.12f;
                         }
                         break;
-                    case SpaceType.MonsterEvent:
+                    case SpaceType.Event:
                         var crystal = Prop("crystal", pos + Vector3.up * 1.2f, TileRadius, 0f);
                         if (crystal != null)
                         {
@@ -214,7 +214,7 @@ namespace MonstersParty.Client
 
                 // Arrow spaces are left without the emissive lift; only materials named Tile, not
                 // Tile_Rim, are tinted.
-                if (sp.Type != SpaceType.BlueArrow && sp.Type != SpaceType.RedArrow && rend != null)
+                if (sp.Type != SpaceType.Blue && sp.Type != SpaceType.Red && rend != null)
                 {
                     // Lift the type colour just enough to pop, but KEEP the prop's own texture —
                     // this is what gives every space a unique look.
@@ -516,11 +516,11 @@ namespace MonstersParty.Client
             return _base;
         }
 
-        public static Material Colored(Color c, bool emissive = false, float smoothness = -1f)
+        public static Material Colored(Color c, bool emissive = false, float smoothness = -1f, bool unlit = false)
         {
             // A fresh material each call, so every tile, plank and highlight can be coloured on
-            // its own.
-            var m = new Material(Base());
+            // its own; unlit ones ignore the scene's lights.
+            var m = unlit ? new Material(Shader.Find("Universal Render Pipeline/Unlit")) : new Material(Base());
             m.color = c;
             if (smoothness >= 0 && m.HasProperty("_Smoothness")) m.SetFloat("_Smoothness", smoothness);
             if (emissive)

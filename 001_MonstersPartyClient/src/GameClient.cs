@@ -130,10 +130,10 @@ namespace MonstersParty.Client
                 bool mine = Snapshot.CurrentPlayerId == MyId;
                 switch (Snapshot.Phase)
                 {
-                    case GamePhase.WaitingRoll:
+                    case GamePhase.AwaitRoll:
                         if (!mine) break;
                         yield return new WaitForSeconds(1.2f);
-                        if (_animating || Snapshot.Phase != GamePhase.WaitingRoll) break;
+                        if (_animating || Snapshot.Phase != GamePhase.AwaitRoll) break;
                         var me = Snapshot.Players.FirstOrDefault(p => p.Id == MyId);
                         if (me != null && me.Items.Count > 0 && !me.UsedItem)
                         {
@@ -141,22 +141,22 @@ namespace MonstersParty.Client
                             var other = Snapshot.Players.FirstOrDefault(p => p.Id != MyId);
                             UseItem(item, (Items.Find(item)?.Targeted ?? false) ? other?.Id : null);
                             yield return new WaitForSeconds(2.5f);
-                            if (_animating || Snapshot.Phase != GamePhase.WaitingRoll) break;
+                            if (_animating || Snapshot.Phase != GamePhase.AwaitRoll) break;
                         }
                         Roll();
                         break;
-                    case GamePhase.InShop:
+                    case GamePhase.AwaitShop:
                         if (!mine || Snapshot.ShopOffers == null) break;
                         yield return new WaitForSeconds(2.2f);
                         var buyer = Snapshot.Players.FirstOrDefault(p => p.Id == MyId);
                         ShopBuy(Snapshot.ShopOffers.FirstOrDefault(id => buyer != null && Items.Find(id).Price <= buyer.Coins));
                         break;
-                    case GamePhase.WaitingBranch:
+                    case GamePhase.AwaitBranch:
                         if (!mine || Snapshot.BranchOptions == null || Snapshot.BranchOptions.Count <= 0) break;
                         yield return new WaitForSeconds(1.5f);
                         ChooseBranch(Snapshot.BranchOptions[0]);
                         break;
-                    case GamePhase.StarOffer:
+                    case GamePhase.AwaitStar:
                         if (!mine) break;
                         yield return new WaitForSeconds(1.2f);
                         BuyStar(true);
@@ -637,10 +637,10 @@ namespace MonstersParty.Client
             if (Snapshot == null) return;
             var s = Snapshot;
             bool mine = s.CurrentPlayerId == MyId;
-            if (s.Phase != GamePhase.WaitingBranch) Board.ClearHighlights();
+            if (s.Phase != GamePhase.AwaitBranch) Board.ClearHighlights();
             switch (s.Phase)
             {
-                case GamePhase.WaitingRoll:
+                case GamePhase.AwaitRoll:
                     if (mine)
                     {
                         var me = s.Players.FirstOrDefault(p => p.Id == MyId);
@@ -649,7 +649,7 @@ namespace MonstersParty.Client
                     }
                     else Ui.SetMessage("Vez de " + NameOf(s.CurrentPlayerId) + "…");
                     break;
-                case GamePhase.InShop:
+                case GamePhase.AwaitShop:
                     if (mine && s.ShopOffers != null)
                     {
                         Ui.SetMessage("Loja do Corvo: escolha um item!", "shop_crow");
@@ -658,7 +658,7 @@ namespace MonstersParty.Client
                     }
                     else Ui.SetMessage(NameOf(s.CurrentPlayerId) + " está na Loja do Corvo…", "shop_crow");
                     break;
-                case GamePhase.WaitingBranch:
+                case GamePhase.AwaitBranch:
                     if (mine && s.BranchOptions != null)
                     {
                         Ui.SetMessage("Escolha o caminho");
@@ -667,7 +667,7 @@ namespace MonstersParty.Client
                     }
                     else Ui.SetMessage(NameOf(s.CurrentPlayerId) + " está escolhendo o caminho…");
                     break;
-                case GamePhase.StarOffer:
+                case GamePhase.AwaitStar:
                     if (mine)
                     {
                         Ui.SetMessage("Comprar a estrela por 20 moedas?");
@@ -729,13 +729,13 @@ namespace MonstersParty.Client
         {
             if (Snapshot == null) return;
             if (Ui.MinigameVisible) { if (Snapshot.Minigame?.Phase == "play") MinigamePress(); return; }
-            if (!_animating && Snapshot.Phase == GamePhase.WaitingRoll && Snapshot.CurrentPlayerId == MyId) Roll();
+            if (!_animating && Snapshot.Phase == GamePhase.AwaitRoll && Snapshot.CurrentPlayerId == MyId) Roll();
         }
 
         private void Update()
         {
             // Click a highlighted branch space to choose it.
-            if (Snapshot == null || Snapshot.Phase != GamePhase.WaitingBranch) return;
+            if (Snapshot == null || Snapshot.Phase != GamePhase.AwaitBranch) return;
             if (Snapshot.CurrentPlayerId != MyId || _animating) return;
             var mouse = Mouse.current;
             if (mouse == null || !mouse.leftButton.wasPressedThisFrame) return;

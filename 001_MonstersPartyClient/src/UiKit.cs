@@ -158,13 +158,13 @@ namespace MonstersParty.Client
         }
 
         /// <summary>Small tinted icon image. flipX mirrors it (used to make a wing point the other way).</summary>
-        public static Image Icon(Transform parent, string name, float size = 20f, bool flipX = false)
+        public static Image Icon(Transform parent, string name, float size = 20f, bool flipX = false, bool preserveAspect = true)
         {
             var go = new GameObject("Icon_" + name, typeof(RectTransform), typeof(Image));
             go.transform.SetParent(parent, false);
             var img = go.GetComponent<Image>();
             img.sprite = Sprite(name);
-            img.preserveAspect = true;
+            img.preserveAspect = preserveAspect;
             img.raycastTarget = false;
             // A missing sprite yields a fully transparent image instead of a white square, while
             // still taking up layout space.
