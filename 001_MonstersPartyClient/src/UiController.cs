@@ -24,6 +24,7 @@ namespace MonstersParty.Client
         Text _status, _turn, _message, _diceText, _mgTitle, _mgInfo, _tipText;
         Image _messageIcon, _diceIcon;
         readonly List<GameObject> _logRows = new List<GameObject>();
+        int _actionCount;
         bool _resultsShown;
 
         public void Build()
@@ -249,6 +250,7 @@ namespace MonstersParty.Client
         public void ClearActions()
         {
             foreach (Transform t in _actions.transform) Destroy(t.gameObject);
+            _actionCount = 0;
             HideTip();
         }
 
@@ -256,7 +258,7 @@ namespace MonstersParty.Client
         {
             var b = UiKit.Button(_actions.transform, label, onClick, color, 20, big);
             b.gameObject.AddComponent<LayoutElement>().preferredWidth = big ? 240f : 190f;
-            b.gameObject.AddComponent<SlideIn>().Delay = _actions.transform.childCount * 0.05f;
+            b.gameObject.AddComponent<SlideIn>().Delay = _actionCount++ * 0.05f;
             return b;
         }
 
