@@ -377,6 +377,7 @@ namespace MonstersParty.GameServer {
             g.Ranking = g.Players.OrderByDescending(p => p.Stars).ThenByDescending(p => p.Coins).ThenBy(p => p.Order).Select(p => p.Id).ToList();
             var w = Find(g.Ranking[0]);
             Emit(EventTypes.GameOver, w.Id, w.Stars, w.Name + " venceu a festa!");
+            Console.WriteLine("[server] sala " + Code + ": fim da festa, " + w.Name + " venceu");
         }
 
         // ---------------------------------------------------------------- the clock

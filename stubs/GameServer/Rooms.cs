@@ -110,9 +110,6 @@ namespace MonstersParty.GameServer {
                     break;
                 case ClientMsg.LeaveRoom: Leave(c, true); break;
                 case ClientMsg.StartGame: Start(c); break;
-                case ClientMsg.Chat:
-                    SendAll(Envelope.Pack(ServerMsg.Chat, new ChatMessagePayload { PlayerId = me.Id, Name = me.Name, Text = Envelope.As<ChatPayload>(p).Text }));
-                    break;
                 default: GameInput(c, me, type, p); break;
             }
         }

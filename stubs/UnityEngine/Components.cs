@@ -49,13 +49,39 @@ namespace UnityEngine
         public bool playOnAwake { get; set; } = true;
         public float spatialBlend { get; set; }
         public float pitch { get; set; } = 1f;
-        public void PlayOneShot(AudioClip clip, float volumeScale) { }
+        // Host side (no sound is made): what was played, for tests.
+        public AudioClip LastPlayed { get; private set; }
+        public int PlayCount { get; private set; }
+        public void PlayOneShot(AudioClip clip, float volumeScale) { LastPlayed = clip; PlayCount++; }
     }
 
     public sealed class AudioClip : Object
     {
-        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) => new AudioClip { name = name };
-        public bool SetData(float[] data, int offsetSamples) => true;
+        float[] _data = new float[0];
+        public int samples { get; private set; }
+        public int channels { get; private set; }
+        public int frequency { get; private set; }
+        public float length => frequency > 0 ? (float)samples / frequency : 0f;
+
+        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
+            new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency, _data = new float[lengthSamples * channels] };
+
+        // Copies as much as fits from offsetSamples on (per channel, as Unity counts).
+        public bool SetData(float[] data, int offsetSamples)
+        {
+            int at = offsetSamples * channels;
+            if (data == null || at < 0 || at > _data.Length) return false;
+            System.Array.Copy(data, 0, _data, at, System.Math.Min(data.Length, _data.Length - at));
+            return true;
+        }
+
+        public bool GetData(float[] data, int offsetSamples)
+        {
+            int at = offsetSamples * channels;
+            if (data == null || at < 0 || at > _data.Length) return false;
+            System.Array.Copy(_data, at, data, 0, System.Math.Min(data.Length, _data.Length - at));
+            return true;
+        }
     }
 
     public sealed class Light : Behaviour

@@ -5,6 +5,8 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Net.WebSockets;
+using System.Text;
 using System.Threading;
 using Microsoft.AspNetCore.Builder;
 using MonstersParty.Client;
@@ -29,6 +31,42 @@ namespace MonstersParty.Tests
             if (Minigame != null && min == 0 && max == MinigameIds.All.Length) return Array.IndexOf(MinigameIds.All, Minigame);
             return base.Next(min, max);
         }
+    }
+
+    // Another player on the same server, speaking the wire format by hand.
+    public sealed class Peer : IDisposable
+    {
+        readonly ClientWebSocket _ws = new ClientWebSocket();
+        public string Id;
+
+        public Peer(string url)
+        {
+            System.Threading.Tasks.Task.Run(() => _ws.ConnectAsync(new Uri(url), CancellationToken.None)).Wait();
+            Send(ClientMsg.Hello, new HelloPayload());
+            Id = Expect<WelcomePayload>(ServerMsg.Welcome).PlayerId;
+        }
+
+        public void Send(string type, object payload)
+        {
+            var bytes = Encoding.UTF8.GetBytes(Envelope.Pack(type, payload));
+            System.Threading.Tasks.Task.Run(() => _ws.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Text, true, CancellationToken.None)).Wait();
+        }
+
+        // Reads messages until one of this type arrives.
+        public T Expect<T>(string type, Func<T, bool> match = null)
+        {
+            var buf = new byte[1 << 20];
+            while (true)
+            {
+                var read = System.Threading.Tasks.Task.Run(() => _ws.ReceiveAsync(new ArraySegment<byte>(buf), new CancellationTokenSource(10000).Token)).Result;
+                Envelope.TryUnpack(Encoding.UTF8.GetString(buf, 0, read.Count), out var t, out var payload);
+                if (t != type) continue;
+                var value = Envelope.As<T>(payload);
+                if (match == null || match(value)) return value;
+            }
+        }
+
+        public void Dispose() => _ws.Dispose();
     }
 
     // A client started as the player starts it (a GameObject with Bootstrap), against the server stand-in on a
@@ -109,6 +147,9 @@ namespace MonstersParty.Tests
 
         public Button Button(string label) => UnityEngine.Object.FindObjectsByType<Button>(FindObjectsSortMode.None)
             .FirstOrDefault(b => b.GetComponentsInChildren<Text>().Any(t => t.text.Contains(label)));
+
+        public List<Button> Buttons(string label) => UnityEngine.Object.FindObjectsByType<Button>(FindObjectsSortMode.None)
+            .Where(b => b.GetComponentsInChildren<Text>().Any(t => t.text.Contains(label))).ToList();
 
         public void Click(string label)
         {
