@@ -23,7 +23,7 @@ namespace UnityEngine
         // Setting it points PlayerPrefs at that file and reloads.
         public static string PlayerPrefsFile
         {
-            get => _prefsFile ??= Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "unity3d", "MonstersParty", "prefs.json");
+            get => _prefsFile ??= Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify), "unity3d", "MonstersParty", "prefs.json");
             set { _prefsFile = value; PlayerPrefs.Reload(); }
         }
 

@@ -181,3 +181,286 @@ namespace MonstersParty.Tests
         }
     }
 }
+
+namespace MonstersParty.Tests
+{
+    using System.Collections.Generic;
+    using System.Linq;
+    using MonstersParty.Client;
+    using MonstersParty.Shared;
+    using UnityEngine;
+    using UnityEngine.InputSystem;
+    using Xunit;
+
+    // Jobs 8-14: the board game, played against a bot.
+    public class BoardTests
+    {
+        [Fact]
+        public void GameStartsWithBoardPawnsIntroOrderAndHud()
+        {
+            using var p = new Player();
+            p.CreateParty();
+            p.Click("Iniciar partida");
+            p.See("Pântano Assombrado");                         // the intro's fly-over
+            p.See("COMEÇAR A FESTA!");
+            p.See("ORDEM DOS TURNOS");
+            Assert.True(p.Sees("rolou"));                         // turn-order rolls
+            p.See("TURNO 1 / 10");
+            var board = UnityEngine.Object.FindFirstObjectByType<BoardView>();
+            Assert.All(Boards.Swamp.Spaces, s => Assert.NotNull(board.TileObject(s.Id)));
+            Assert.Equal(2, board.Pawns.Count());
+            p.MyTurn();
+            Assert.True(p.Sees("Turno 1 / 10"));
+            Assert.True(p.Sees("Brasa <size=12>(você)</size>"));
+            Assert.True(p.Sees("Bizu <size=12>CPU</size>"));
+            Assert.Equal(2, p.Texts().Count(t => t == Rules.StartCoins.ToString()));
+        }
+
+        [Fact]
+        public void SpaceRollsAndThePawnMovesWithCoinsAndLog()
+        {
+            using var p = new Player();
+            p.StartGame();
+            p.Rng.Dice = 3;
+            p.Tap(Keyboard.current.spaceKey);
+            p.Until(() => p.Me.SpaceId == 3, "the move");
+            p.See("Brasa rolou 3!");
+            p.See("Brasa -3 moedas");                            // space 3 is red
+            Assert.Equal(Rules.StartCoins - Rules.RedCoins, p.Me.Coins);
+            var pawn = UnityEngine.Object.FindFirstObjectByType<BoardView>().Pawn(p.MyId);
+            p.Until(() => pawn.SpaceId == 3 && !pawn.Moving, "the pawn on space 3");
+        }
+
+        [Fact]
+        public void CrossroadsOffersBothWaysAndTakesTheChosenOne()
+        {
+            using var p = new Player();
+            p.StartGame();
+            p.OnServer((r, g) => g.Players.First(x => x.Id == p.MyId).SpaceId = 7);
+            p.Rng.Dice = 2;
+            p.Click("Rolar o dado");
+            p.Until(() => p.Button("Casa 32") != null, "the branch buttons");
+            Assert.NotNull(p.Button("Casa 9: Azul (+3)"));
+            Assert.Equal(GamePhase.AwaitBranch, p.Snapshot.Phase);
+            p.Click("Casa 32: Vermelha (−3)");
+            p.Until(() => p.Me.SpaceId == 32, "the shortcut");
+        }
+
+        [Fact]
+        public void StarIsOfferedBoughtAndMoves()
+        {
+            using var p = new Player();
+            p.StartGame();
+            p.OnServer((r, g) => { g.StarSpaceId = 5; var me = g.Players.First(x => x.Id == p.MyId); me.SpaceId = 4; me.Coins = 30; });
+            p.Rng.Dice = 1;
+            p.Click("Rolar o dado");
+            p.See("Comprar a estrela por 20 moedas?");
+            p.Click("Comprar (20 moedas)");
+            p.Until(() => p.Me.Stars == 1, "the star");
+            p.See("Brasa comprou uma estrela!");
+            Assert.Equal(10, p.Me.Coins);
+            Assert.NotEqual(5, p.Snapshot.StarSpaceId);
+        }
+
+        [Fact]
+        public void ShopOffersItemsAndSellsOne()
+        {
+            using var p = new Player();
+            p.StartGame();
+            p.OnServer((r, g) => { g.StarSpaceId = 20; var me = g.Players.First(x => x.Id == p.MyId); me.SpaceId = 5; me.Coins = 40; });
+            p.Rng.Dice = 1;
+            p.Click("Rolar o dado");
+            p.See("LOJA DO CORVO");
+            var offer = Items.Find(p.Snapshot.ShopOffers[0]);
+            Assert.True(p.Sees(offer.Name + "</b>  " + offer.Price + " moedas"));
+            p.Click("Comprar");
+            p.Until(() => p.Me.Items.Count == 1, "the item");
+            Assert.Equal(40 - offer.Price, p.Me.Coins);
+            Assert.False(p.Sees("LOJA DO CORVO"));
+        }
+
+        [Fact]
+        public void LeverSpaceRaisesTheBridge()
+        {
+            using var p = new Player();
+            p.StartGame();
+            p.OnServer((r, g) => g.Players.First(x => x.Id == p.MyId).SpaceId = 9);
+            p.Rng.Dice = 1;
+            p.Click("Rolar o dado");
+            p.Until(() => !p.Snapshot.BridgeOpen, "the bridge up");
+            Assert.Equal(10, p.Me.SpaceId);
+            Assert.Equal(new List<int> { 9 }, Boards.Swamp.NextFrom(8, p.Snapshot.BridgeOpen));
+        }
+    }
+
+    // Job 13: the items, each used before rolling.
+    public class ItemTests
+    {
+        // Gives the player the item (and the rival what the case needs), then uses it from its button.
+        static void Use(Player p, string item, int rivalCoins = 20, int rivalStars = 0)
+        {
+            p.StartGame();
+            p.OnServer((r, g) =>
+            {
+                g.Players.First(x => x.Id == p.MyId).Items.Add(item);
+                var rival = g.Players.First(x => x.Id != p.MyId);
+                rival.Coins = rivalCoins; rival.Stars = rivalStars; rival.SpaceId = 12;
+            });
+            p.Click(Items.Find(item).Name);
+            if (Items.Find(item).Targeted) p.Click("Bizu");
+        }
+
+        static PlayerState Rival(Player p) => p.Snapshot.Players.First(x => x.Id != p.MyId);
+
+        [Fact]
+        public void SlimeBurglarStealsCoinsFromTheChosenRival()
+        {
+            using var p = new Player();
+            Use(p, ItemIds.SlimeBurglar, rivalCoins: 15);
+            p.Until(() => p.Me.Coins > Rules.StartCoins, "the theft");
+            Assert.Equal(Rules.StartCoins + 15, p.Me.Coins);      // capped by the rival's coins
+            Assert.Equal(0, Rival(p).Coins);
+            Assert.Empty(p.Me.Items);
+            p.MyTurn();
+            Assert.Null(p.Button(Items.Find(ItemIds.SlimeBurglar).Name));
+        }
+
+        [Fact]
+        public void BurglarOnARivalWithoutCoinsIsRefusedWithAToast()
+        {
+            using var p = new Player();
+            Use(p, ItemIds.SlimeBurglar, rivalCoins: 0);
+            p.Until(() => EngineHost.Errors.Count == 0 && UnityEngine.Object.FindObjectsByType<PanelTransition>(FindObjectsSortMode.None)
+                .Any(t => t.name == "Toast"), "the refusal toast");
+            p.MyTurn();
+            Assert.NotNull(p.Button(Items.Find(ItemIds.SlimeBurglar).Name));   // still held, offered again
+        }
+
+        [Theory]
+        [InlineData(ItemIds.CursedDice)]
+        [InlineData(ItemIds.SkeletonKey)]
+        [InlineData(ItemIds.PhantasmSnatcher)]
+        [InlineData(ItemIds.WarpTotem)]
+        public void ItemEffectsReachTheGame(string item)
+        {
+            using var p = new Player();
+            Use(p, item, rivalStars: 1);
+            p.Until(() => p.Me.Items.Count == 0 && p.Me.UsedItem, "the item used");
+            p.MyTurn();
+            switch (item)
+            {
+                case ItemIds.CursedDice: Assert.True(Rival(p).Cursed); break;
+                case ItemIds.SkeletonKey: Assert.False(p.Snapshot.BridgeOpen); break;
+                case ItemIds.PhantasmSnatcher: Assert.Equal((1, 0), (p.Me.Stars, Rival(p).Stars)); break;
+                case ItemIds.WarpTotem: Assert.Equal((12, 0), (p.Me.SpaceId, Rival(p).SpaceId)); break;
+            }
+        }
+
+        [Theory]
+        [InlineData(ItemIds.DoubleDice, "Brasa rolou 4! (2 + 2)", 4)]
+        [InlineData(ItemIds.SlimeMushroom, "Brasa rolou 5!", 5)]
+        public void DiceItemsShapeTheNextRoll(string item, string message, int space)
+        {
+            using var p = new Player();
+            Use(p, item);
+            p.Rng.Dice = 2;
+            p.MyTurn();
+            p.Tap(Keyboard.current.spaceKey);
+            p.See(message);
+            p.Until(() => p.Me.SpaceId == space, "the move");
+        }
+    }
+}
+
+namespace MonstersParty.Tests
+{
+    using System.Collections.Generic;
+    using System.Linq;
+    using MonstersParty.Shared;
+    using UnityEngine;
+    using UnityEngine.InputSystem;
+    using Xunit;
+
+    // Jobs 15-17: minigames, the end of the party, errors and disconnects.
+    public class PartyTests
+    {
+        [Theory]
+        [InlineData(MinigameIds.Mash)]
+        [InlineData(MinigameIds.QuickDraw)]
+        [InlineData(MinigameIds.Dodge)]
+        [InlineData(MinigameIds.Coins)]
+        [InlineData(MinigameIds.Bump)]
+        [InlineData(MinigameIds.Crumble)]
+        public void MinigameAfterTheRoundRunsAndPaysTheWinners(string id)
+        {
+            using var p = new Player();
+            p.StartGame();
+            p.Rng.Dice = 1;
+            p.Rng.Minigame = id;
+            p.Click("Rolar o dado");
+            p.Until(() => p.Snapshot.Minigame?.Phase == "play", "the minigame in play", 90);
+            Assert.True(p.Sees(p.Snapshot.Minigame.Name));
+            Keyboard.current.rightArrowKey.Press();
+            p.Until(() =>
+            {
+                if (p.Snapshot.Minigame?.Phase == "play" && (id != MinigameIds.QuickDraw || p.Snapshot.Minigame.Signal))
+                    Keyboard.current.spaceKey.Tap();
+                return p.Snapshot.Minigame?.Phase == "result";
+            }, "the result");
+            Keyboard.current.rightArrowKey.Release();
+            p.See("Resultado");
+            var winners = p.Snapshot.Minigame.Winners;
+            Assert.NotEmpty(winners);
+            if (id == MinigameIds.Mash) Assert.Contains(p.MyId, winners);
+            var before = p.Snapshot.Players.ToDictionary(x => x.Id, x => x.Coins);
+            p.Until(() => p.Snapshot.Minigame == null && p.Snapshot.Turn == 2, "the next turn");
+            foreach (var w in winners) Assert.Equal(before[w] + Rules.MinigameReward, p.Snapshot.Players.First(x => x.Id == w).Coins);
+            p.Until(() => !p.Sees("Resultado"), "the minigame panel gone");
+        }
+
+        [Fact]
+        public void LastTurnEndsWithResultsAndBackToTheMenu()
+        {
+            using var p = new Player();
+            p.StartGame();
+            p.OnServer((r, g) => { r.MaxTurns = g.MaxTurns = 1; g.StarSpaceId = 20; g.Players.First(x => x.Id == p.MyId).Stars = 5; });
+            p.Rng.Dice = 1;
+            p.Rng.Minigame = MinigameIds.Mash;
+            p.Click("Rolar o dado");
+            p.See("FIM DA FESTA", 120);
+            Assert.Equal(GamePhase.GameOver, p.Snapshot.Phase);
+            Assert.Equal(p.MyId, p.Snapshot.Ranking[0]);
+            p.See("CLASSIFICAÇÃO");
+            p.See("Estrela bônus");
+            p.See("VENCEDOR: BRASA");
+            p.Click("Voltar ao menu");
+            p.See("Festa Online");
+            Assert.Null(p.Game.Room);
+        }
+
+        [Fact]
+        public void ServerErrorIsShownAsToastAndStatus()
+        {
+            using var p = new Player();
+            p.ToMainMenu();
+            p.Click("Festa Online");
+            p.Click("Entrar com código");
+            p.Tap(Keyboard.current.enterKey);
+            p.See("ENTRAR COM CÓDIGO");
+            p.Field("ABCD").text = "ZZZZ";
+            p.Click("Entrar");
+            p.Until(() => p.Texts().Count(t => t == "Sala ZZZZ não encontrada.") == 2, "the error in a toast and the status line");
+        }
+
+        [Fact]
+        public void LostConnectionReturnsToTheMenuWithTheReason()
+        {
+            using var p = new Player();
+            p.CreateParty();
+            System.Threading.Tasks.Task.Run(() => p.ServerApp.StopAsync()).Wait();
+            p.See("Desconectado: ");
+            p.See("Festa Online");
+            Assert.Null(p.Game.Room);
+        }
+    }
+}
