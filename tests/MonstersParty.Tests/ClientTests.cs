@@ -316,9 +316,9 @@ namespace MonstersParty.Tests
         public void SlimeBurglarStealsCoinsFromTheChosenRival()
         {
             using var p = new Player();
-            Use(p, ItemIds.SlimeBurglar, rivalCoins: 15);
+            Use(p, ItemIds.SlimeBurglar, rivalCoins: 5);
             p.Until(() => p.Me.Coins > Rules.StartCoins, "the theft");
-            Assert.Equal(Rules.StartCoins + 15, p.Me.Coins);      // capped by the rival's coins
+            Assert.Equal(Rules.StartCoins + 5, p.Me.Coins);       // capped by the rival's coins
             Assert.Equal(0, Rival(p).Coins);
             Assert.Empty(p.Me.Items);
             p.MyTurn();
