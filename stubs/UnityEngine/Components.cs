@@ -17,7 +17,7 @@ namespace UnityEngine
     public sealed class Camera : Behaviour
     {
         static readonly List<Camera> _all = new List<Camera>();
-        public Camera() { _all.Add(this); }
+        internal Camera() { _all.Add(this); }
 
         // The first enabled, active camera tagged "MainCamera".
         public static Camera main
@@ -50,36 +50,27 @@ namespace UnityEngine
         public float spatialBlend { get; set; }
         public float pitch { get; set; } = 1f;
         // Host side (no sound is made): what was played, for tests.
-        public AudioClip LastPlayed { get; private set; }
-        public int PlayCount { get; private set; }
+        internal AudioClip LastPlayed { get; private set; }
+        internal int PlayCount { get; private set; }
         public void PlayOneShot(AudioClip clip, float volumeScale) { LastPlayed = clip; PlayCount++; }
     }
 
     public sealed class AudioClip : Object
     {
-        float[] _data = new float[0];
-        public int samples { get; private set; }
-        public int channels { get; private set; }
-        public int frequency { get; private set; }
-        public float length => frequency > 0 ? (float)samples / frequency : 0f;
+        // Host side: the samples and their rate, for tests.
+        internal float[] Data = new float[0];
+        internal int Frequency;
+        int _channels;
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
-            new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency, _data = new float[lengthSamples * channels] };
+            new AudioClip { name = name, _channels = channels, Frequency = frequency, Data = new float[lengthSamples * channels] };
 
         // Copies as much as fits from offsetSamples on (per channel, as Unity counts).
         public bool SetData(float[] data, int offsetSamples)
         {
-            int at = offsetSamples * channels;
-            if (data == null || at < 0 || at > _data.Length) return false;
-            System.Array.Copy(data, 0, _data, at, System.Math.Min(data.Length, _data.Length - at));
-            return true;
-        }
-
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            int at = offsetSamples * channels;
-            if (data == null || at < 0 || at > _data.Length) return false;
-            System.Array.Copy(_data, at, data, 0, System.Math.Min(data.Length, _data.Length - at));
+            int at = offsetSamples * _channels;
+            if (data == null || at < 0 || at > Data.Length) return false;
+            System.Array.Copy(data, 0, Data, at, System.Math.Min(data.Length, Data.Length - at));
             return true;
         }
     }

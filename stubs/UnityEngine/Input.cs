@@ -57,7 +57,7 @@ namespace UnityEngine.InputSystem.Controls
         static readonly List<ButtonControl> _all = new List<ButtonControl>();
         bool _held, _down, _tap;
 
-        public ButtonControl() { _all.Add(this); }
+        internal ButtonControl() { _all.Add(this); }
 
         public bool isPressed { get; private set; }
         // True during exactly the first frame run after Press.

@@ -24,7 +24,6 @@ namespace UnityEngine
         static bool Dead(Object o) => (object)o == null || o._destroyed;
         public static bool operator ==(Object a, Object b) => Dead(a) || Dead(b) ? Dead(a) && Dead(b) : ReferenceEquals(a, b);
         public static bool operator !=(Object a, Object b) => !(a == b);
-        public static implicit operator bool(Object o) => !Dead(o);
         public override bool Equals(object o) => o is Object x ? this == x : o == null && _destroyed;
         public override int GetHashCode() => RuntimeHelpers.GetHashCode(this);
 

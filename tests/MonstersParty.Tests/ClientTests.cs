@@ -195,6 +195,15 @@ namespace MonstersParty.Tests
     // Jobs 8-14: the board game, played against a bot.
     public class BoardTests
     {
+        // Puts the player on a space (with any other change) and rolls the die the test chose.
+        static void RollFrom(Player p, int space, int dice, System.Action<GameSnapshot, PlayerState> more = null)
+        {
+            p.StartGame();
+            p.OnServer((r, g) => { var me = g.Players.First(x => x.Id == p.MyId); me.SpaceId = space; more?.Invoke(g, me); });
+            p.Rng.Dice = dice;
+            p.Click("Rolar o dado");
+        }
+
         [Fact]
         public void GameStartsWithBoardPawnsIntroOrderAndHud()
         {
@@ -235,10 +244,7 @@ namespace MonstersParty.Tests
         public void CrossroadsOffersBothWaysAndTakesTheChosenOne()
         {
             using var p = new Player();
-            p.StartGame();
-            p.OnServer((r, g) => g.Players.First(x => x.Id == p.MyId).SpaceId = 7);
-            p.Rng.Dice = 2;
-            p.Click("Rolar o dado");
+            RollFrom(p, 7, 2);
             p.Until(() => p.Button("Casa 32") != null, "the branch buttons");
             Assert.NotNull(p.Button("Casa 9: Azul (+3)"));
             Assert.Equal(GamePhase.AwaitBranch, p.Snapshot.Phase);
@@ -250,10 +256,7 @@ namespace MonstersParty.Tests
         public void StarIsOfferedBoughtAndMoves()
         {
             using var p = new Player();
-            p.StartGame();
-            p.OnServer((r, g) => { g.StarSpaceId = 5; var me = g.Players.First(x => x.Id == p.MyId); me.SpaceId = 4; me.Coins = 30; });
-            p.Rng.Dice = 1;
-            p.Click("Rolar o dado");
+            RollFrom(p, 4, 1, (g, me) => { g.StarSpaceId = 5; me.Coins = 30; });
             p.See("Comprar a estrela por 20 moedas?");
             p.Click("Comprar (20 moedas)");
             p.Until(() => p.Me.Stars == 1, "the star");
@@ -266,10 +269,7 @@ namespace MonstersParty.Tests
         public void ShopOffersItemsAndSellsOne()
         {
             using var p = new Player();
-            p.StartGame();
-            p.OnServer((r, g) => { g.StarSpaceId = 20; var me = g.Players.First(x => x.Id == p.MyId); me.SpaceId = 5; me.Coins = 40; });
-            p.Rng.Dice = 1;
-            p.Click("Rolar o dado");
+            RollFrom(p, 5, 1, (g, me) => { g.StarSpaceId = 20; me.Coins = 40; });
             p.See("LOJA DO CORVO");
             var offer = Items.Find(p.Snapshot.ShopOffers[0]);
             Assert.True(p.Sees(offer.Name + "</b>  " + offer.Price + " moedas"));
@@ -283,10 +283,7 @@ namespace MonstersParty.Tests
         public void LeverSpaceRaisesTheBridge()
         {
             using var p = new Player();
-            p.StartGame();
-            p.OnServer((r, g) => g.Players.First(x => x.Id == p.MyId).SpaceId = 9);
-            p.Rng.Dice = 1;
-            p.Click("Rolar o dado");
+            RollFrom(p, 9, 1);
             p.Until(() => !p.Snapshot.BridgeOpen, "the bridge up");
             Assert.Equal(10, p.Me.SpaceId);
             Assert.Equal(new List<int> { 9 }, Boards.Swamp.NextFrom(8, p.Snapshot.BridgeOpen));

@@ -121,11 +121,9 @@ namespace MonstersParty.Tests
             Assert.Equal(before + 1, src.PlayCount);
             var clip = src.LastPlayed;
             Assert.Equal("hover", clip.name);
-            Assert.Equal(44100, clip.frequency);
-            Assert.InRange(clip.length, 0.04f, 0.1f);                              // one 35 ms note and its tail
-            var data = new float[clip.samples];
-            Assert.True(clip.GetData(data, 0));
-            Assert.InRange(data.Max(Math.Abs), 0.05f, 0.95f);
+            Assert.Equal(44100, clip.Frequency);
+            Assert.InRange(clip.Data.Length / 44100f, 0.04f, 0.1f);                // one 35 ms note and its tail
+            Assert.InRange(clip.Data.Max(Math.Abs), 0.05f, 0.95f);
         }
 
         // ---- processes for the demo ----
