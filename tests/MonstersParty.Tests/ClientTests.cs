@@ -209,6 +209,7 @@ namespace MonstersParty.Tests
         {
             using var p = new Player();
             p.CreateParty();
+            p.Rng.Dice = 1;
             p.Click("Iniciar partida");
             p.See("Pântano Assombrado");                         // the intro's fly-over
             p.See("COMEÇAR A FESTA!");

@@ -192,6 +192,7 @@ namespace MonstersParty.Tests
         public void StartGame()
         {
             CreateParty();
+            Rng.Dice = 1;                                // tied order rolls: the host plays first
             Click("Iniciar partida");
             MyTurn();
         }

@@ -50,7 +50,7 @@ namespace MonstersParty.Tests
             p.Tap(Keyboard.current.enterKey);
             p.See("OPÇÕES");
             var field = p.Field("oficial (vazio)");
-            const string typed = "ws://192.0.2.1:7777/ws";
+            const string typed = "ws://127.0.0.1:9/ws";
             field.ActivateInputField();
             field.text = typed;
             p.Tap(Keyboard.current.tabKey);
