@@ -281,6 +281,22 @@ namespace MonstersParty.Tests
         }
 
         [Fact]
+        public void BossTakesCoinsAndChanceTeleports()
+        {
+            using var p = new Player();
+            RollFrom(p, 39, 1, (g, me) => me.Coins = 15);
+            p.See("O chefe do pântano cobra 10 moedas!");
+            p.Until(() => p.Me.Coins == 5, "the boss's toll");
+            p.MyTurn();
+            p.OnServer((r, g) => g.Players.First(x => x.Id == p.MyId).SpaceId = 13);
+            p.Rng.Chance = 2;
+            p.Click("Rolar o dado");
+            p.See("Um redemoinho leva Brasa para outra casa!");
+            var pawn = UnityEngine.Object.FindFirstObjectByType<BoardView>().Pawn(p.MyId);
+            p.Until(() => p.Me.SpaceId != 14 && pawn.SpaceId == p.Me.SpaceId, "the pawn teleported");
+        }
+
+        [Fact]
         public void LeverSpaceRaisesTheBridge()
         {
             using var p = new Player();

@@ -25,8 +25,10 @@ namespace MonstersParty.Tests
     {
         public int Dice;              // every die (1..DiceMax), 0 = random
         public string Minigame;       // the next minigame picked
+        public int Chance = -1;       // the chance space's draw (0 give, 1 get, 2 teleport)
         public override int Next(int min, int max)
         {
+            if (Chance >= 0 && min == 0 && max == 3) return Chance;
             if (Dice > 0 && min == 1 && max == Rules.DiceMax + 1) return Dice;
             if (Minigame != null && min == 0 && max == MinigameIds.All.Length) return Array.IndexOf(MinigameIds.All, Minigame);
             return base.Next(min, max);
