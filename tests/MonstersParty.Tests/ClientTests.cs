@@ -344,8 +344,8 @@ namespace MonstersParty.Tests
         {
             using var p = new Player();
             Use(p, ItemIds.SlimeBurglar, rivalCoins: 0);
-            p.Until(() => EngineHost.Errors.Count == 0 && UnityEngine.Object.FindObjectsByType<PanelTransition>(FindObjectsSortMode.None)
-                .Any(t => t.name == "Toast"), "the refusal toast");
+            p.Until(() => UnityEngine.Object.FindObjectsByType<PanelTransition>(FindObjectsSortMode.None)
+                .Any(t => t.name == "Toast" && t.GetComponentInChildren<UnityEngine.UI.Text>().text == "Bizu não tem moedas para roubar."), "the refusal toast");
             p.MyTurn();
             Assert.NotNull(p.Button(Items.Find(ItemIds.SlimeBurglar).Name));   // still held, offered again
         }
