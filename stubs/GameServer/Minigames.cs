@@ -185,7 +185,8 @@ namespace MonstersParty.GameServer {
                     _pressed.Clear();
                     break;
                 case MinigameIds.QuickDraw:
-                    if (!s.Signal && now >= _signalAt) s.Signal = true;
+                    // After the signal everyone gets time to react, even when the clock was late.
+                    if (!s.Signal && now >= _signalAt) { s.Signal = true; _end = Math.Max(_end, now + PlayTime * Server.Pace / 4); }
                     break;
                 case MinigameIds.Dodge: {
                     if (now >= _nextRock) {
