@@ -184,7 +184,7 @@ namespace MonstersParty.Client
                         {
                             var cgo = new GameObject("ShopCrow", typeof(SpriteRenderer));
                             cgo.transform.SetParent(transform, false);
-                            cgo.transform.position = pos + outward + Vector3.up * 1.6f;
+                            cgo.transform.localPosition = pos + outward + Vector3.up * 1.6f;
                             cgo.transform.localScale = Vector3.one * 2.4f;
                             cgo.GetComponent<SpriteRenderer>().sprite = crow;
                             cgo.AddComponent<Billboard>();
@@ -380,13 +380,14 @@ namespace MonstersParty.Client
         }
 
         /// <summary>
-        /// Moves the marker by world position; with a bob the Spinner keeps forcing y back to its
-        /// first captured height, so the height set here only holds if Rebase is called.
+        /// Moves the marker by world position and rebases its Spinner, so the bob centres on the
+        /// new height.
         /// </summary>
         public void SetStar(int spaceId)
         {
             if (StarMarker == null) return;
             StarMarker.position = TilePosition(spaceId) + Vector3.up * 2.2f;
+            StarMarker.GetComponent<Spinner>().Rebase();
         }
 
         public PawnView EnsurePawn(PlayerState p, int slot)
@@ -432,7 +433,7 @@ namespace MonstersParty.Client
 
         public void ClearHighlights()
         {
-            foreach (var h in _highlights) if (h != null) Object.Destroy(h);
+            foreach (var h in _highlights) if (h != null) { Object.Destroy(h.GetComponent<Renderer>().material); Object.Destroy(h); }
             _highlights.Clear();
         }
 
@@ -447,9 +448,9 @@ namespace MonstersParty.Client
             // Pawns are children of this transform and are destroyed above, so their entries must
             // go too or EnsurePawn would hand back destroyed views.
             _pawns.Clear();
-            // The highlight objects are also children and already destroyed, so the list is simply
-            // emptied rather than going through ClearHighlights.
-            _highlights.Clear();
+            // The highlight objects are also children and already destroyed; ClearHighlights also
+            // frees their materials.
+            ClearHighlights();
         }
     }
 

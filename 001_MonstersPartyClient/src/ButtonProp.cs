@@ -7,6 +7,7 @@ namespace MonstersParty.Client
     {
         private Transform _cap;
         private Vector3 _capRest;
+        private Vector3 _capScale;
         private float _press;
 
         /// <summary>
@@ -34,6 +35,7 @@ namespace MonstersParty.Client
             // offset in Update never drifts.
             b._cap = be.transform;
             b._capRest = be.transform.localPosition;
+            b._capScale = be.transform.localScale;
             go.SetActive(false);
             return b;
         }
@@ -53,9 +55,8 @@ namespace MonstersParty.Client
             // depth.
             _press = Mathf.MoveTowards(_press, 0f, Time.deltaTime * 6f);
             _cap.localPosition = _capRest + Vector3.down * 0.12f * _press;
-            // 0.55 matches the spawn scale given to Props.Spawn; the primitive fallback is scaled
-            // (0.6, 0.15, 0.6) in Create, and this line overwrites that.
-            _cap.localScale = Vector3.one * 0.55f * (1f - 0.06f * _press);
+            // The press squashes the scale the cap had in Create (the prop's or the fallback's).
+            _cap.localScale = _capScale * (1f - 0.06f * _press);
         }
     }
 }

@@ -941,6 +941,7 @@ namespace MonstersParty.Client
             Hide();
             _lastTurn = -1;
             _pendingTurn = -1;
+            _orderRolls.Clear();
             StartCoroutine(Intro(s));
         }
 

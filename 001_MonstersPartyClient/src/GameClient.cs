@@ -63,8 +63,12 @@ namespace MonstersParty.Client
             {
                 Ui.SetMenuStatus("Desconectado: " + reason);
                 Ui.ShowToast("Desconectado: " + reason, "icon_warn");
+                if (_stage != null) _stage.Hide();
                 Room = null;
                 Snapshot = null;
+                _events.Clear();
+                Board.Clear();
+                _boardBuilt = false;
                 Ui.ShowMenu();
                 Camera.SnapToOverview();
             };
@@ -364,7 +368,7 @@ namespace MonstersParty.Client
             bool mutated = false;
             if (tileGo != null)
             {
-                var tile = tileGo.GetComponent<BoardEventTile>() ?? tileGo.AddComponent<BoardEventTile>();
+                var tile = tileGo.GetComponent<BoardEventTile>(); if (tile == null) tile = tileGo.AddComponent<BoardEventTile>();
                 tile.Configure(() => mutated = true, 0.45f, true);
                 tile.OnMonsterStepOnTile(pawn.gameObject);
             }
@@ -670,7 +674,7 @@ namespace MonstersParty.Client
                 case GamePhase.AwaitStar:
                     if (mine)
                     {
-                        Ui.SetMessage("Comprar a estrela por 20 moedas?");
+                        Ui.SetMessage($"Comprar a estrela por {Rules.StarPrice} moedas?");
                         Ui.ActionStar(BuyStar);
                     }
                     else Ui.SetMessage(NameOf(s.CurrentPlayerId) + " está decidindo sobre a estrela…");

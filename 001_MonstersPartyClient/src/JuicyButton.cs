@@ -81,7 +81,8 @@ public class JuicyButton : MonoBehaviour, IPointerEnterHandler, IPointerExitHand
 
     public void OnPointerUp(PointerEventData eventData)
     {
-        if (!Interactable) return;
+        // A release after dragging off the button is no click.
+        if (!Interactable || !hovered) return;
         // Overshoots to 1.18 times at once, then eases back down to hover size for a pop.
         transform.localScale = originalScale * 1.18f;
         targetScale = Vector3.Scale(originalScale, hoverScale);

@@ -115,9 +115,9 @@ namespace MonstersParty.Client
                     var eye = GameObject.CreatePrimitive(PrimitiveType.Sphere);
                     eye.name = "Eye";
                     eye.transform.SetParent(head.transform, false);
-                    // s takes only -1 and +1, which mirrors the two eyes on x; the negative z puts
+                    // s takes only -1 and +1, which mirrors the two eyes on x; the positive z puts
                     // them on the face that LookRotation turns toward the walking direction.
-                    eye.transform.localPosition = new Vector3(0.28f * s, 0.15f, -0.4f);
+                    eye.transform.localPosition = new Vector3(0.28f * s, 0.15f, 0.4f);
                     eye.transform.localScale = Vector3.one * 0.22f;
                     eye.GetComponent<Renderer>().material = Materials.Colored(Color.white, unlit: true);
                     Object.Destroy(eye.GetComponent<Collider>());

@@ -63,9 +63,8 @@ namespace MonstersParty.Client
 
             // Starts 1.6 under the victim so it rises up out of the board.
             GameObject ghoul = Props.Spawn("snatcher_ghoul", null, victim.transform.position + Vector3.down * 1.6f, 1.25f, 180f, false);
-            // Leaving here skips the camera restore at the end, so the camera stays on the victim
-            // at distance 10.
-            if (ghoul == null) yield break;
+            // Without the ghoul the camera goes straight back.
+            if (ghoul == null) { g.Camera.Target = prev; g.Camera.Distance = dist; yield break; }
             Glow(ghoul, "StarGlow", new Color(1f, 0.75f, 0.2f), 2.6f);
             Glow(ghoul, "GhostGlow", new Color(0.7f, 0.6f, 1f), 0.9f);
             GameObject glight = new GameObject("GhoulLight", typeof(Light));

@@ -251,7 +251,7 @@ namespace MonstersParty.Client
                 float b = EaseOutBack(t);
                 // LerpUnclamped keeps the ease-out-back overshoot; a clamped Lerp would cut it off
                 // at "to".
-                _handle.localRotation = Quaternion.Euler(Mathf.LerpUnclamped(from, to, b), 0f, 0f);
+                _handle.localRotation = Quaternion.Euler(Mathf.LerpUnclamped(from - Mathf.Sign(to - from) * 10f, to, b), 0f, 0f);
                 yield return null;
                 t += Time.deltaTime / 0.16f;
             }

@@ -23,6 +23,7 @@ namespace MonstersParty.Client
             // Unscaled time keeps it moving when timeScale is zero.
             _rt.anchoredPosition = _base + Vector2.up * Mathf.Sin(Time.unscaledTime * Speed + _phase) * Amplitude;
         }
+        private void OnDisable() { if (_init) _rt.anchoredPosition = _base; }
     }
 
     // hover/focus tooltip
@@ -48,7 +49,7 @@ namespace MonstersParty.Client
         private CanvasGroup _g; private float _t; private RectTransform _rt; private Vector3 _base;
         private void OnEnable()
         {
-            _g = GetComponent<CanvasGroup>() ?? gameObject.AddComponent<CanvasGroup>();
+            _g = GetComponent<CanvasGroup>(); if (_g == null) _g = gameObject.AddComponent<CanvasGroup>();
             _g.alpha = 0f; _t = -Delay; _rt = (RectTransform)transform;
         }
         private void LateUpdate()

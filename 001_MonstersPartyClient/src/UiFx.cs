@@ -60,7 +60,7 @@ namespace MonstersParty.Client
 
         void OnEnable()
         {
-            _group = GetComponent<CanvasGroup>() ?? gameObject.AddComponent<CanvasGroup>();
+            _group = GetComponent<CanvasGroup>(); if (_group == null) _group = gameObject.AddComponent<CanvasGroup>();
             _t = 0f; _life = 0f; _hiding = false;
             // Starts invisible at 0.92 scale on every enable, so re-showing a panel replays the
             // pop-in.
@@ -191,6 +191,9 @@ namespace MonstersParty.Client
             _hover = false;
             _down = false;
         }
+
+        // Back to rest when hidden, so the next enable does not take a hovered or pressed size as rest.
+        void OnDisable() { transform.localScale = _baseScale; _base = 1f; }
 
         public void OnPointerEnter(PointerEventData e) { _hover = true; }
         /// <summary>

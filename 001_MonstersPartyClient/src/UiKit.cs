@@ -53,7 +53,7 @@ namespace MonstersParty.Client
         {
             // Reuses an existing RectTransform so the helper can be applied to objects that
             // already have one.
-            var rt = go.GetComponent<RectTransform>() ?? go.AddComponent<RectTransform>();
+            var rt = go.GetComponent<RectTransform>(); if (rt == null) rt = go.AddComponent<RectTransform>();
             rt.anchorMin = anchorMin;
             rt.anchorMax = anchorMax;
             rt.offsetMin = offsetMin;
@@ -64,7 +64,7 @@ namespace MonstersParty.Client
         /// <summary>Anchored box of fixed size at a fractional position on screen (pivot = same anchor).</summary>
         public static RectTransform Place(GameObject go, Vector2 anchor, Vector2 pos, Vector2 size)
         {
-            var rt = go.GetComponent<RectTransform>() ?? go.AddComponent<RectTransform>();
+            var rt = go.GetComponent<RectTransform>(); if (rt == null) rt = go.AddComponent<RectTransform>();
             rt.anchorMin = anchor;
             rt.anchorMax = anchor;
             // Pivot equals anchor so pos is measured from the same corner or edge, e.g. anchor
@@ -446,7 +446,7 @@ namespace MonstersParty.Client
             if (go.GetComponent<CanvasGroup>() == null) go.AddComponent<CanvasGroup>();
             // Returns the existing transition if present, so repeated calls never stack
             // components.
-            return go.GetComponent<PanelTransition>() ?? go.AddComponent<PanelTransition>();
+            var t = go.GetComponent<PanelTransition>(); return t != null ? t : go.AddComponent<PanelTransition>();
         }
 
         public static InputField Input(Transform parent, string placeholder, string value = "", int fontSize = 20)
@@ -515,7 +515,7 @@ namespace MonstersParty.Client
 
         public static LayoutElement Size(GameObject go, float height, float minWidth = -1)
         {
-            var le = go.GetComponent<LayoutElement>() ?? go.AddComponent<LayoutElement>();
+            var le = go.GetComponent<LayoutElement>(); if (le == null) le = go.AddComponent<LayoutElement>();
             le.preferredHeight = height;
             le.minHeight = height;
             le.flexibleHeight = 0;

@@ -45,6 +45,8 @@ namespace MonstersParty.Shared
                 return !string.IsNullOrEmpty(type);
             }
             catch (JsonException) { return false; }
+            // A "t" that is an object or an array cannot be read as a string.
+            catch (System.ArgumentException) { return false; }
         }
 
         public static T As<T>(JObject payload) { return payload.ToObject<T>(Serializer); }

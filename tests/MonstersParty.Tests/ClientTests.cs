@@ -274,6 +274,15 @@ namespace MonstersParty.Tests
             p.See("LOJA DO CORVO");
             var offer = Items.Find(p.Snapshot.ShopOffers[0]);
             Assert.True(p.Sees(offer.Name + "</b>  " + offer.Price + " moedas"));
+            // A row pressed while its list is hidden comes back at rest size.
+            var row = UnityEngine.Object.FindFirstObjectByType<ButtonFx>();
+            row.OnPointerDown(null);
+            p.Frames(30);
+            row.transform.parent.gameObject.SetActive(false);
+            row.transform.parent.gameObject.SetActive(true);
+            row.OnPointerUp(null);
+            p.Frames(30);
+            Assert.Equal(1f, row.transform.localScale.x, 2);
             p.Click("Comprar");
             p.Until(() => p.Me.Items.Count == 1, "the item");
             Assert.Equal(40 - offer.Price, p.Me.Coins);
