@@ -178,7 +178,7 @@ namespace MonstersParty.Client
                         break;
                     case SpaceType.Shop:
                         // The Crow's shop: a chest by the tile plus the crow sprite.
-                        Prop("chest", pos + outward, TileRadius, Yaw(outward));
+                        Prop("chest", pos + outward, 0.9f, Yaw(outward));
                         var crow = UiKit.Sprite("shop_crow");
                         if (crow != null)
                         {
@@ -194,7 +194,7 @@ namespace MonstersParty.Client
                         }
                         break;
                     case SpaceType.Event:
-                        var crystal = Prop("crystal", pos + Vector3.up * 1.2f, TileRadius, 0f);
+                        var crystal = Prop("crystal", pos + Vector3.up * 1.2f, 0.9f, 0f);
                         if (crystal != null)
                         {
                             var spin = crystal.AddComponent<Spinner>();

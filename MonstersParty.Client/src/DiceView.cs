@@ -1,6 +1,7 @@
 using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
+using MonstersParty.Shared;
 
 namespace MonstersParty.Client
 {
@@ -65,9 +66,8 @@ namespace MonstersParty.Client
             var transp = Resources.Load<Material>("TransparentLit");
             if (transp != null)
             {
-                // Item1 is the extra yaw of each copy and Item2 its alpha; the first copy reuses
-                // ImpactDelay's value as its alpha.
-                foreach (var g in new[] { (-17f, ImpactDelay), (-34f, 0.2f), (-51f, 0.09f) })
+                // Item1 is the extra yaw of each copy and Item2 its alpha.
+                foreach (var g in new[] { (-17f, 0.38f), (-34f, 0.2f), (-51f, 0.09f) })
                 {
                     // Cloned before the number faces are added, so the ghosts carry no text.
                     var ghost = Object.Instantiate(d._block, go.transform, false);
@@ -179,7 +179,7 @@ namespace MonstersParty.Client
         /// <summary>
         /// Kinds other than "cursed" cycle 1..10.
         /// </summary>
-        int MaxFace => _kind == "cursed" ? 3 : 10;   // a maldita só vai até 3
+        int MaxFace => _kind == "cursed" ? Rules.CursedDiceMax : Rules.DiceMax;   // a maldita só vai até 3
 
         void Update()
         {

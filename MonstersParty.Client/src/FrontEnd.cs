@@ -36,7 +36,7 @@ namespace MonstersParty.Client
         RoomStatePayload _room;
 
         // criação da festa
-        int _seats = 4, _turns = 10;
+        int _seats = Rules.DefaultSeats, _turns = Rules.DefaultTurns;
         string _botLevel = "normal";
         GameObject _seatBadges;
         InputField _setupName;
@@ -102,8 +102,8 @@ namespace MonstersParty.Client
 
             _monster = PlayerPrefs.GetString("mp_monster", Monsters.All[0].Id);
             if (!Monsters.IsValid(_monster)) _monster = Monsters.All[0].Id;
-            _seats = Mathf.Clamp(PlayerPrefs.GetInt("mp_seats", 4), 2, 8);
-            _turns = PlayerPrefs.GetInt("mp_turns", 10);
+            _seats = Mathf.Clamp(PlayerPrefs.GetInt("mp_seats", Rules.DefaultSeats), 2, Rules.MaxPlayers);
+            _turns = PlayerPrefs.GetInt("mp_turns", Rules.DefaultTurns);
             _botLevel = BotLevels.Normalize(PlayerPrefs.GetString("mp_bots", "normal"));
 
             BuildTitle();
@@ -675,7 +675,7 @@ namespace MonstersParty.Client
 
         void SetSeats(int n)
         {
-            _seats = Mathf.Clamp(n, 2, 8);
+            _seats = Mathf.Clamp(n, 2, Rules.MaxPlayers);
             PlayerPrefs.SetInt("mp_seats", _seats);
             _seatsText.text = _seats + " cadeiras";
             // bonecos 1P..{n}; só o 1P aceso
@@ -1113,7 +1113,7 @@ namespace MonstersParty.Client
                 float e = EaseOutElastic(t);
                 // X and Y use the same elastic curve, but Y runs 15% faster, so the banner
                 // stretches tall before it is wide.
-                rt.localScale = new Vector3(e, Mathf.LerpUnclamped(0f, 1f, EaseOutElastic(Mathf.Clamp01(t * 1.15f))), 1f);
+                rt.localScale = new Vector3(e, EaseOutElastic(Mathf.Clamp01(t * 1.15f)), 1f);
                 yield return null;
             }
             rt.localScale = Vector3.one;
@@ -1226,13 +1226,13 @@ namespace MonstersParty.Client
         {
             // True on exactly one turn: the first of the last five. With maxTurns 10 that is turn
             // 6, which then gets a second banner.
-            bool lastFive = turn == maxTurns - 5 + 1;
+            bool firstOfLastTurns = turn == maxTurns - Rules.LastTurnsDoubled + 1;
             yield return BannerCo($"TURNO {turn} / {maxTurns}",
                 turn == maxTurns ? "Último turno!"
-                : turn > maxTurns - 5 ? "Moedas em dobro nas casas!" : "",
+                : turn > maxTurns - Rules.LastTurnsDoubled ? "Moedas em dobro nas casas!" : "",
                 1.8f);
             // últimos turnos: segundo banner avisando as casas dobradas
-            if (lastFive)
+            if (firstOfLastTurns)
                 yield return BannerCo("ÚLTIMOS 5 TURNOS!", "As casas azuis e vermelhas valem o dobro.", 2.4f);
             _bannerCo = null;
         }

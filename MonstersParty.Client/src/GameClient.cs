@@ -109,7 +109,7 @@ namespace MonstersParty.Client
 
             if (_demo == "host")
             {
-                int turns = int.TryParse(CommandLineValue("-turns"), out var parsed) ? parsed : 10;
+                int turns = int.TryParse(CommandLineValue("-turns"), out var parsed) ? parsed : Rules.DefaultTurns;
                 CreateRoom("Brasa", Monsters.All[0].Id, url, 2, turns, "normal");
                 while (Room == null) yield return null;
                 File.WriteAllText(DemoCodeFile, Room.Code);
@@ -184,7 +184,7 @@ namespace MonstersParty.Client
 
         // ------------------------------------------------------------------ connection / navigation
 
-        public async void CreateRoom(string name, string monster, string url, int seats = 4, int maxTurns = 10, string botLevel = "normal")
+        public async void CreateRoom(string name, string monster, string url, int seats = Rules.DefaultSeats, int maxTurns = Rules.DefaultTurns, string botLevel = "normal")
         {
             Ui.SetMenuStatus("Conectando…");
             _pendingAction = "create";

@@ -679,7 +679,6 @@ public sealed class Stage : MonoBehaviour
 
     private IEnumerator ConfettiLoop(int count, float seconds)
     {
-        Color[] colors = { new Color(1f, .85f, .2f), new Color(.9f, .3f, .4f), new Color(.3f, .6f, 1f), new Color(.4f, .9f, .4f), new Color(.8f, .5f, 1f) };
         float end = Time.time + seconds;
         while (Time.time < end)
         {
@@ -692,7 +691,7 @@ public sealed class Stage : MonoBehaviour
                 c.transform.localPosition = new Vector3(Random.Range(-5f, 5f), 7f, Random.Range(-1f, 4f));
                 c.transform.localScale = new Vector3(.18f, .03f, .12f);
                 c.transform.localRotation = Random.rotation;
-                c.GetComponent<Renderer>().material = Materials.Colored(colors[Random.Range(0, colors.Length)], true);
+                c.GetComponent<Renderer>().material = Materials.Colored(ConfettiColors[Random.Range(0, ConfettiColors.Length)], true);
                 Destroy(c.GetComponent<Collider>());
                 // No FloorY is set here, unlike SpawnConfetti, so the piece keeps ConfettiPiece's
                 // own default floor.

@@ -63,9 +63,9 @@ namespace MonstersParty.Shared
         /// <summary>
         /// When a client leaves these fields out, deserializing keeps these initial values.
         /// </summary>
-        public int MaxTurns = 10;
+        public int MaxTurns = Rules.DefaultTurns;
         public string BoardId = "swamp";
-        public int Seats = 4;
+        public int Seats = Rules.DefaultSeats;
         public string BotLevel = "normal";
     }
 
