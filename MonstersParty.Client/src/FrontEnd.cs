@@ -201,24 +201,24 @@ namespace MonstersParty.Client
             _pressBanner.GetComponent<Image>().color = Color.white;
             UiKit.Place(_pressBanner, new Vector2(0.5f, 0f), new Vector2(0f, 70f), new Vector2(560f, 74f));
 
-            var gimg = UiKit.Animated(_pressBanner.transform, "button_glow_sheet_4x48x48", 10f, 8f, null, true);
-            gimg.GetComponent<LayoutElement>().ignoreLayout = true;
-            UiKit.Rect(gimg.gameObject, Vector2.zero, Vector2.one, new Vector2(-10f, -10f), new Vector2(10f, 10f));
-            gimg.type = Image.Type.Sliced;
-            gimg.preserveAspect = false;
-            gimg.color = new Color(0.5f, 1f, 0.5f, 0.75f);
-            gimg.transform.SetAsFirstSibling();
+            var glow = UiKit.Animated(_pressBanner.transform, "button_glow_sheet_4x48x48", 10f, 8f, null, true);
+            glow.GetComponent<LayoutElement>().ignoreLayout = true;
+            UiKit.Rect(glow.gameObject, Vector2.zero, Vector2.one, new Vector2(-10f, -10f), new Vector2(10f, 10f));
+            glow.type = Image.Type.Sliced;
+            glow.preserveAspect = false;
+            glow.color = new Color(0.5f, 1f, 0.5f, 0.75f);
+            glow.transform.SetAsFirstSibling();
 
-            var bana = UiKit.HList(_pressBanner, 10f, 12);
-            bana.childForceExpandWidth = false;
-            bana.childAlignment = TextAnchor.MiddleCenter;
-            bana.padding.top = 14;
+            var bannerLayout = UiKit.HList(_pressBanner, 10f, 12);
+            bannerLayout.childForceExpandWidth = false;
+            bannerLayout.childAlignment = TextAnchor.MiddleCenter;
+            bannerLayout.padding.top = 14;
             UiKit.Icon(_pressBanner.transform, "key_space", 44f, preserveAspect: false);
             UiKit.Icon(_pressBanner.transform, "pad_a", 32f, preserveAspect: false);
-            var bl = UiKit.Text(_pressBanner.transform, "BATA NO DADO PARA INICIAR", 24, TextAnchor.MiddleCenter, FontStyle.Bold);
-            bl.color = UiKit.Accent;
-            bl.gameObject.AddComponent<LayoutElement>().preferredWidth = 380f;
-            bl.gameObject.AddComponent<Blink>();
+            var pressLabel = UiKit.Text(_pressBanner.transform, "BATA NO DADO PARA INICIAR", 24, TextAnchor.MiddleCenter, FontStyle.Bold);
+            pressLabel.color = UiKit.Accent;
+            pressLabel.gameObject.AddComponent<LayoutElement>().preferredWidth = 380f;
+            pressLabel.gameObject.AddComponent<Blink>();
             _pressBanner.AddComponent<Pulse>();
 
             var ver = UiKit.Text(_title.transform, $"v0.8 · Monsters Party · {DateTime.Now.Year}", 13, TextAnchor.LowerRight);
@@ -532,10 +532,10 @@ namespace MonstersParty.Client
             var grid = new GameObject("Grid", typeof(RectTransform));
             grid.transform.SetParent(box.transform, false);
             grid.AddComponent<LayoutElement>().flexibleWidth = 1f;
-            var hg = grid.AddComponent<GridLayoutGroup>();
-            hg.cellSize = new Vector2(70f, 70f);
-            hg.spacing = new Vector2(6f, 6f);
-            hg.childAlignment = TextAnchor.MiddleCenter;
+            var gridLayout = grid.AddComponent<GridLayoutGroup>();
+            gridLayout.cellSize = new Vector2(70f, 70f);
+            gridLayout.spacing = new Vector2(6f, 6f);
+            gridLayout.childAlignment = TextAnchor.MiddleCenter;
             var nav = _select.GetComponent<MenuNav>();
             nav.Columns = 4;
             for (int i = 0; i < Monsters.All.Length; i++)
@@ -1417,10 +1417,10 @@ namespace MonstersParty.Client
         IEnumerator ResultsSeq(GameSnapshot s, string myId)
         {
             Ui.SetHudVisible(false);
-            var stage = _stage.ShowPodium(s);
+            var podium = _stage.ShowPodium(s);
 
             // estrelas bônus do fim da festa: reveladas uma por uma
-            var stars = s.BonusStars ?? new List<BonusStar>();
+            var bonusStars = s.BonusStars ?? new List<BonusStar>();
             _resultsTitle.text = "FIM DA FESTA";
             _resultsSub.text = "Contando as estrelas…";
             foreach (Transform t in _resultsList.transform) Destroy(t.gameObject);
@@ -1428,7 +1428,7 @@ namespace MonstersParty.Client
                 new Vector2(340f, 62f + s.Ranking.Count * 40f);
             UiKit.TitleBar(_resultsList.transform, "CLASSIFICAÇÃO", 30f, 16);
 
-            var rows = new Dictionary<string, Text>();
+            var starTexts = new Dictionary<string, Text>();
             var starsNow = new Dictionary<string, int>();
             var coinTexts = new List<(Text t, int target)>();
             for (int i = 0; i < s.Ranking.Count; i++)
@@ -1455,15 +1455,15 @@ namespace MonstersParty.Client
                 UiKit.Icon(line.transform, "icon_star", 18f, preserveAspect: false);
                 // The star count starts without the bonus stars (one per award this player is in),
                 // which are then added back one by one.
-                int isStars = p.Stars - stars.Count(b => b.PlayerIds.Contains(p.Id));
-                var le = UiKit.Text(line.transform, isStars.ToString(), 17, TextAnchor.MiddleLeft);
-                le.gameObject.AddComponent<LayoutElement>().preferredWidth = 30f;
-                rows[p.Id] = le;
-                starsNow[p.Id] = isStars;
+                int baseStars = p.Stars - bonusStars.Count(b => b.PlayerIds.Contains(p.Id));
+                var starsText = UiKit.Text(line.transform, baseStars.ToString(), 17, TextAnchor.MiddleLeft);
+                starsText.gameObject.AddComponent<LayoutElement>().preferredWidth = 30f;
+                starTexts[p.Id] = starsText;
+                starsNow[p.Id] = baseStars;
                 UiKit.Icon(line.transform, "icon_coin", 18f, preserveAspect: false);
-                var ce = UiKit.Text(line.transform, "0", 17, TextAnchor.MiddleLeft);
-                ce.gameObject.AddComponent<LayoutElement>().preferredWidth = 36f;
-                coinTexts.Add((ce, p.Coins));
+                var coinsText = UiKit.Text(line.transform, "0", 17, TextAnchor.MiddleLeft);
+                coinsText.gameObject.AddComponent<LayoutElement>().preferredWidth = 36f;
+                coinTexts.Add((coinsText, p.Coins));
             }
             _resultsList.SetActive(true);
             yield return new WaitForSeconds(0.5f);
@@ -1479,7 +1479,7 @@ namespace MonstersParty.Client
             }
             yield return new WaitForSeconds(0.6f);
 
-            foreach (var b in stars)
+            foreach (var b in bonusStars)
             {
                 var names = b.PlayerIds.Select(id =>
                     s.Players.FirstOrDefault(pp => pp.Id == id)?.Name ?? id).ToList();
@@ -1496,12 +1496,12 @@ namespace MonstersParty.Client
                     // The podium actor is found by ranking position, and ids outside the podium
                     // only update their rows.
                     int idx = s.Ranking.IndexOf(id);
-                    if (idx >= 0 && idx < stage.Count) StartCoroutine(stage[idx].PlayOnce("Jump", "Idle"));
-                    if (rows.TryGetValue(id, out var t)) { starsNow[id]++; t.text = starsNow[id].ToString();
-                                                           // The server URL is only stored when editing ends,
-                                                           // not on every keystroke.
-                                                           t.color = UiKit.Accent;
-                                                           StartCoroutine(Punch(t.transform)); }
+                    if (idx >= 0 && idx < podium.Count) StartCoroutine(podium[idx].PlayOnce("Jump", "Idle"));
+                    if (starTexts.TryGetValue(id, out var t)) { starsNow[id]++; t.text = starsNow[id].ToString();
+                                                                // The server URL is only stored when editing ends,
+                                                                // not on every keystroke.
+                                                                t.color = UiKit.Accent;
+                                                                StartCoroutine(Punch(t.transform)); }
                     Sfx.Play("star", 0.8f, 0.04f, 0.03f);
                     // Added twice so a two-column nav has a Back cell in both columns of the last
                     // row.
@@ -1522,13 +1522,13 @@ namespace MonstersParty.Client
             _resultsSub.text = winner == null ? "" : $"{winner.Stars} estrelas · {winner.Coins} moedas"
                                + (winner.Id == myId ? "  —  é você!" : "");
             Sfx.Play("fanfare", 1f, 0.04f, 0.03f);
-            for (int i = 0; i < stage.Count; i++)
+            for (int i = 0; i < podium.Count; i++)
             {
                 // o último perde com "Hurt", os demais com "Lose"
-                if (i == 0) StartCoroutine(WinLoop(stage[i]));
-                else StartCoroutine(stage[i].PlayOnce(i == stage.Count - 1 && stage[i].Has("Hurt") ? "Hurt" : "Lose", "Idle"));
+                if (i == 0) StartCoroutine(WinLoop(podium[i]));
+                else StartCoroutine(podium[i].PlayOnce(i == podium.Count - 1 && podium[i].Has("Hurt") ? "Hurt" : "Lose", "Idle"));
             }
-            if (stage.Count > 0) _stage.Celebrate(stage[0]);
+            if (podium.Count > 0) _stage.Celebrate(podium[0]);
             _stage.Confetti(80, 6f);
             Splash(winner != null && winner.Id == myId ? "word_vitoria" : "word_venceu", 1.6f);
             // Cleared on a normal finish so the next ShowResults does not stop a coroutine that
