@@ -293,12 +293,12 @@ namespace MonstersParty.Client
         /// <summary>Full-screen minigame renderer (built on first use).</summary>
         public MinigameStage Stage => _stage != null ? _stage : (_stage = MinigameStage.Create(this));
 
-        private void ShowMinigameAll(MinigameSnapshot m, GameSnapshot s, string me)
+        private void ShowMinigameAll(MinigameSnapshot m, GameSnapshot s, string myId)
         {
             if (m == null) { if (_stage != null) _stage.Hide(); }
             // Show once the cue has played, or right away when no events are pending (e.g. joining mid-minigame).
-            else if (MinigameStage.Active || _minigameCue || (!_animating && _events.Count == 0)) Stage.Show(m, s, me);
-            Ui.ShowMinigame(m, s, me);
+            else if (MinigameStage.Active || _minigameCue || (!_animating && _events.Count == 0)) Stage.Show(m, s, myId);
+            Ui.ShowMinigame(m, s, myId);
         }
 
         private IEnumerator OrderRollFx(PawnView pawn, int value)
@@ -365,11 +365,11 @@ namespace MonstersParty.Client
 
             int tileSpace = pawn != null ? pawn.SpaceId : -1;
             var tileGo = pawn != null ? Board.TileObject(tileSpace) : null;
-            bool mutated = false;
+            bool tileTriggered = false;
             if (tileGo != null)
             {
                 var tile = tileGo.GetComponent<BoardEventTile>(); if (tile == null) tile = tileGo.AddComponent<BoardEventTile>();
-                tile.Configure(() => mutated = true, 0.45f, true);
+                tile.Configure(() => tileTriggered = true, 0.45f, true);
                 tile.OnMonsterStepOnTile(pawn.gameObject);
             }
 
@@ -381,7 +381,7 @@ namespace MonstersParty.Client
 
             // Wait for the tile's signal, with a safety cap.
             float wait = 0f;
-            while (!mutated && tileGo != null && wait < 1.0f) { wait += Time.deltaTime; yield return null; }
+            while (!tileTriggered && tileGo != null && wait < 1.0f) { wait += Time.deltaTime; yield return null; }
 
             // Pan + pull back onto the bridge while it animates.
             var prevTarget = Camera.Target;
@@ -505,12 +505,12 @@ namespace MonstersParty.Client
                     break;
 
                 case "dice":
-                    string dk = ev.Kind ?? "normal";
-                    string dt = dk switch { "cursed" => "dice_cursed", "double" => "dice_double", "monster" => "dice_monster", _ => "dice_sheet_6x16x16" };
-                    string path = ev.Path != null && ev.Path.Count > 1 ? $" ({string.Join(" + ", ev.Path)})" : "";
+                    string diceKind = ev.Kind ?? "normal";
+                    string diceIcon = diceKind switch { "cursed" => "dice_cursed", "double" => "dice_double", "monster" => "dice_monster", _ => "dice_sheet_6x16x16" };
+                    string faces = ev.Path != null && ev.Path.Count > 1 ? $" ({string.Join(" + ", ev.Path)})" : "";
                     string note = string.IsNullOrEmpty(ev.Text) ? "" : $" <color=#5aff6a>{ev.Text}</color>";
-                    Ui.SetMessage($"{NameOf(ev.PlayerId)} rolou {ev.Value}!{path}{note}", dt, 0f, Mathf.Clamp(ev.Value - 1, 0, 5));
-                    Board.Dice?.SetKind(dk == "normal" ? null : dk);
+                    Ui.SetMessage($"{NameOf(ev.PlayerId)} rolou {ev.Value}!{faces}{note}", diceIcon, 0f, Mathf.Clamp(ev.Value - 1, 0, 5));
+                    Board.Dice?.SetKind(diceKind == "normal" ? null : diceKind);
                     if (pawn != null && Board.Dice != null)
                     {
                         Sfx.Play("dice");

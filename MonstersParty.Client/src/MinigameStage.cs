@@ -56,14 +56,14 @@ namespace MonstersParty.Client
         }
 
         /// <summary>Chamado pelo GameClient em todo ApplySnapshot. m==null/inativo => esconde.</summary>
-        public void Show(MinigameSnapshot m, GameSnapshot game, string myId)
+        public void Show(MinigameSnapshot m, GameSnapshot snapshot, string myId)
         {
             if (m != null && !Active) Debug.Log($"[stage] Show {m.Id} fase={m.Phase} atores={m.Actors.Count} itens={m.Items.Count} raio={m.ArenaRadius}");
             if (m == null || !Handles(m.Id)) { Hide(); return; }
             _myId = myId;
             // A rebuild happens when the minigame id changes or after Hide deactivated the root;
             // otherwise the existing scene is reused and only Apply runs.
-            if (_builtId != m.Id || !_root.gameObject.activeSelf) Build(m, game);
+            if (_builtId != m.Id || !_root.gameObject.activeSelf) Build(m, snapshot);
             // Lighting is saved only on the inactive-to-active transition; CurrentId is still the
             // previous value here, which is why SaveAndBrightenScene falls back to _builtId set by
             // Build.
@@ -144,7 +144,7 @@ namespace MonstersParty.Client
             lake.transform.SetParent(_root, false); lake.transform.localScale = new Vector3(140f, 0.05f, 140f);
             lake.transform.localPosition = new Vector3(0f, -4.3f, 0f);
             lake.GetComponent<Renderer>().material = Materials.Colored(new Color(0.12f, 0.42f, 0.2f), true, -1f);
-            var gm = lake.AddComponent<GlowPulse>(); gm.Speed = 0.8f;
+            lake.AddComponent<GlowPulse>().Speed = 0.8f;
             var ll = new GameObject("LakeLight", typeof(Light)); ll.transform.SetParent(_root, false); ll.transform.localPosition = new Vector3(0f, -2.6f, 0f);
             var l = ll.GetComponent<Light>(); l.type = LightType.Point; l.range = radius * 2.6f; l.intensity = 2.2f; l.color = new Color(0.35f, 1f, 0.5f);
             // roda-gigante atrás da arena
@@ -165,20 +165,20 @@ namespace MonstersParty.Client
             }
             // ilhotas de pedra com árvores secas, lápides e cristais
             var rng = new System.Random(id.GetHashCode());
-            int isl = 9;
-            for (int i = 0; i < isl; i++)
+            int islands = 9;
+            for (int i = 0; i < islands; i++)
             {
                 // The islands spread over the arc from -25° to 205°, with up to about 11° of
                 // random jitter; 9 islands give steps of 28.75°.
-                float ang = Mathf.Lerp(-25f, 205f, i / (float)(isl - 1)) * Mathf.Deg2Rad + (float)rng.NextDouble() * 0.2f;
+                float ang = Mathf.Lerp(-25f, 205f, i / (float)(islands - 1)) * Mathf.Deg2Rad + (float)rng.NextDouble() * 0.2f;
                 float d = radius + 4.5f + (float)rng.NextDouble() * 6f;
-                var ir = new Vector3(Mathf.Cos(ang) * d, -3.9f, Mathf.Sin(ang) * d);
-                Props.Spawn("rock", _root, ir, 2.2f + (float)rng.NextDouble() * 1.4f, (float)rng.NextDouble() * 360f);
-                string el = (i % 3 == 0) ? "dead_tree" : (i % 3 == 1) ? "gravestone" : "crystal";
-                Props.Spawn(el, _root, ir + Vector3.up * 1.6f, el == "dead_tree" ? 1.3f : 1.1f, (float)rng.NextDouble() * 360f);
+                var islandPos = new Vector3(Mathf.Cos(ang) * d, -3.9f, Mathf.Sin(ang) * d);
+                Props.Spawn("rock", _root, islandPos, 2.2f + (float)rng.NextDouble() * 1.4f, (float)rng.NextDouble() * 360f);
+                string decor = (i % 3 == 0) ? "dead_tree" : (i % 3 == 1) ? "gravestone" : "crystal";
+                Props.Spawn(decor, _root, islandPos + Vector3.up * 1.6f, decor == "dead_tree" ? 1.3f : 1.1f, (float)rng.NextDouble() * 360f);
             }
-            int sk = 4;
-            for (int i = 0; i < sk; i++)
+            int tentacles = 4;
+            for (int i = 0; i < tentacles; i++)
             {
                 float a2 = (35f + i * 37f) * Mathf.Deg2Rad;
                 var sp = Props.Spawn("swamp_tentacle", _root, new Vector3(Mathf.Cos(a2) * (radius + 3f), -4.4f, Mathf.Sin(a2) * (radius + 3f)), 1.6f, i * 80f);
@@ -193,20 +193,20 @@ namespace MonstersParty.Client
                 var cg = new GameObject("Candle", typeof(Light)); cg.transform.SetParent(_root, false);
                 cg.transform.localPosition = new Vector3(Mathf.Cos(a3), 0f, Mathf.Sin(a3)) * (radius + 0.2f) + Vector3.up * 0.7f;
                 var l3 = cg.GetComponent<Light>(); l3.type = LightType.Point; l3.range = 4.5f; l3.intensity = 1.4f; l3.color = new Color(1f, 0.7f, 0.35f);
-                var f = cg.AddComponent<Flicker>(); f.Amount = 0.3f;
+                cg.AddComponent<Flicker>().Amount = 0.3f;
             }
         }
 
-        private void Build(MinigameSnapshot m, GameSnapshot game)
+        private void Build(MinigameSnapshot m, GameSnapshot snapshot)
         {
             // A failed build is only logged; Show still marks the stage active and applies the
             // snapshot to whatever was created.
-            try { BuildInner(m, game); }
+            try { BuildInner(m, snapshot); }
             catch (Exception ex) { Debug.LogError("[stage] Build falhou: " + ex); }
             Debug.Log($"[stage] Build {m.Id}: root={_root.position} cam={(_cam != null ? _cam.position.ToString() : "null")} anchor={_game?.Camera?.Anchor != null}");
         }
 
-        private void BuildInner(MinigameSnapshot m, GameSnapshot game)
+        private void BuildInner(MinigameSnapshot m, GameSnapshot snapshot)
         {
             // Destroy takes effect at the end of the frame, so the old children still exist while
             // the new ones are being created here.
@@ -277,7 +277,7 @@ namespace MonstersParty.Client
                         water.GetComponent<Renderer>().material = Materials.Colored(new Color(0.2f, 0.75f, 0.35f), true);
                     }
                     else water.transform.localPosition = new Vector3(0f, -2.1f, 0f);
-                    var wm = water.AddComponent<GlowPulse>(); wm.Speed = 1.4f;
+                    water.AddComponent<GlowPulse>().Speed = 1.4f;
                     // brilho esverdeado de baixo para dentro do poço
                     var wl = new GameObject("GooLight", typeof(Light)); wl.transform.SetParent(_root, false);
                     wl.transform.localPosition = new Vector3(0f, -1.2f, 0f);
@@ -321,8 +321,7 @@ namespace MonstersParty.Client
                 else if (m.Id == "coins")
                 {
                     // baú do tesouro atrás da arena (canto do fundo)
-                    var cp = new Vector3(0f, 0.05f, radius + 0.15f);
-                    Props.Spawn("chest", _root, cp, _floorModel ? 1.0f : 1.4f, 180f);
+                    Props.Spawn("chest", _root, new Vector3(0f, 0.05f, radius + 0.15f), _floorModel ? 1.0f : 1.4f, 180f);
                 }
             }
             else
@@ -394,14 +393,14 @@ namespace MonstersParty.Client
             // luz de cena do palco
             var lightGo = new GameObject("StageLight", typeof(Light)); lightGo.transform.SetParent(_root, false);
             lightGo.transform.localPosition = new Vector3(0f, 8f, -4f);
-            var dl = lightGo.GetComponent<Light>(); dl.type = LightType.Point; dl.range = 30f; dl.intensity = 2.2f; dl.color = new Color(1f, 0.92f, 0.8f);
+            var stageLight = lightGo.GetComponent<Light>(); stageLight.type = LightType.Point; stageLight.range = 30f; stageLight.intensity = 2.2f; stageLight.color = new Color(1f, 0.92f, 0.8f);
 
             // atores
             foreach (var kv in m.Actors)
             {
-                // A player missing from the game snapshot, or a null game, falls back to the first
+                // A player missing from the game snapshot, or a null snapshot, falls back to the first
                 // monster and to the raw id as the label.
-                var info = game?.Players.FirstOrDefault(x => x.Id == kv.Key);
+                var info = snapshot?.Players.FirstOrDefault(x => x.Id == kv.Key);
                 string mid = info != null ? info.Monster : Monsters.All[0].Id;
                 var a = new Actor();
                 var pos0 = new Vector3(kv.Value.X, 0f, kv.Value.Z);
@@ -434,11 +433,11 @@ namespace MonstersParty.Client
             _cam = new GameObject("StageCamera").transform; _cam.SetParent(_root, false);
             if (mover)
             {
-                bool c3 = m.Id == "crumble"; // visão mais alta e inclinada sobre o poço
+                bool isCrumble = m.Id == "crumble"; // visão mais alta e inclinada sobre o poço
                 // The camera height and distance scale with the radius, so the whole arena stays
                 // in frame. With radius 7 the camera sits at (0, 10.85, -10.15) with a 47° pitch.
-                _cam.localPosition = c3 ? new Vector3(0f, radius * 1.95f, -radius * 1.75f) : new Vector3(0f, radius * 1.55f, -radius * 1.45f);
-                _cam.localRotation = Quaternion.Euler(c3 ? 50f : 47f, 0f, 0f);
+                _cam.localPosition = isCrumble ? new Vector3(0f, radius * 1.95f, -radius * 1.75f) : new Vector3(0f, radius * 1.55f, -radius * 1.45f);
+                _cam.localRotation = Quaternion.Euler(isCrumble ? 50f : 47f, 0f, 0f);
             }
             else
             {
@@ -464,8 +463,7 @@ namespace MonstersParty.Client
             b.transform.SetParent(_root, false);
             b.transform.localPosition = pos + new Vector3(0f, 2.3f, -0.9f);
             b.transform.localScale = Vector3.one * 0.25f;
-            var mat = Materials.Colored(a.Color, false);
-            b.GetComponent<Renderer>().material = mat;
+            b.GetComponent<Renderer>().material = Materials.Colored(a.Color, false);
             // cordinha
             var cord = GameObject.CreatePrimitive(PrimitiveType.Cylinder); Destroy(cord.GetComponent<Collider>());
             cord.transform.SetParent(b.transform, false);
@@ -603,7 +601,7 @@ namespace MonstersParty.Client
                     slab.transform.localPosition = new Vector3(0f, -0.3f, 0f);
                     slab.GetComponent<Renderer>().material = Materials.Colored(new Color(0.48f, 0.45f, 0.55f), false);
                 }
-                var ct = go.AddComponent<CrumbleTile>(); ct.Slab = slab.transform;
+                go.AddComponent<CrumbleTile>().Slab = slab.transform;
                 return go;
             }
             if (it.Kind == "rock")
