@@ -495,11 +495,11 @@ public sealed class Stage : MonoBehaviour
             {
                 if (actor != null) Destroy(actor.gameObject);
                 actor = MonsterActor.Spawn(p.Monster, _lobbyRoot.transform, pos, .9f, 180f);
-                GameObject peds = Props.Spawn("pedestal_drum", actor.transform, Vector3.zero, .8f, 180f);
-                if (peds != null) Props.Tint(peds, "PedTint", Color.Lerp(actor.Color, Color.black, .2f));
+                GameObject pedestal = Props.Spawn("pedestal_drum", actor.transform, Vector3.zero, .8f, 180f);
+                if (pedestal != null) Props.Tint(pedestal, "PedTint", Color.Lerp(actor.Color, Color.black, .2f));
                 else Disc(actor.transform, Vector3.zero, .9f, .25f, Color.Lerp(actor.Color, Color.black, .4f));
                 // Lift the model so it stands on the pedestal's top face instead of sinking into it.
-                if (actor.Model != null) actor.Model.localPosition = new Vector3(0f, peds != null ? .29f : .25f, 0f);
+                if (actor.Model != null) actor.Model.localPosition = new Vector3(0f, pedestal != null ? .29f : .25f, 0f);
                 _lobbyActors[p.Id] = actor;
                 StartCoroutine(actor.PlayOnce("Jump"));
             }

@@ -154,9 +154,9 @@ namespace MonstersParty.Client
         {
             // 0 is fully open (-62 degrees on the top lid) and 1 is shut; the bottom lid moves 0.6
             // as far, mirrored.
-            float open = Mathf.Lerp(-62f, 0f, closed);
-            if (_lidTop != null) _lidTop.localRotation = Quaternion.Euler(open, 0f, 0f);
-            if (_lidBottom != null) _lidBottom.localRotation = Quaternion.Euler(180f - open * 0.6f, 0f, 0f);
+            float topAngle = Mathf.Lerp(-62f, 0f, closed);
+            if (_lidTop != null) _lidTop.localRotation = Quaternion.Euler(topAngle, 0f, 0f);
+            if (_lidBottom != null) _lidBottom.localRotation = Quaternion.Euler(180f - topAngle * 0.6f, 0f, 0f);
         }
 
         private void Update()
@@ -333,8 +333,8 @@ namespace MonstersParty.Client
             // A lowered bridge throws dust 3.5 units out along the leaf, near its far end; a
             // raised one throws it at the hinge.
             Dust(open ? _leaf.TransformPoint(new Vector3(0f, 0f, 3.5f)) : transform.position);
-            var cam = Camera.main != null ? Camera.main.GetComponent<CameraRig>() : null;
-            if (cam != null) cam.Shake(open ? 0.35f : 0.2f, 0.35f);
+            var rig = Camera.main != null ? Camera.main.GetComponent<CameraRig>() : null;
+            if (rig != null) rig.Shake(open ? 0.35f : 0.2f, 0.35f);
         }
 
         /// <summary>A little thump of swamp dust settling (bridge coming down, pieces falling over).</summary>
@@ -440,7 +440,7 @@ namespace MonstersParty.Client
         /// <summary>
         /// The array must hold at least three values, or it throws.
         /// </summary>
-        private static Vector3 V(float[] p) => new Vector3(p[0], p[1], p[2]);
+        private static Vector3 ToVector3(float[] p) => new Vector3(p[0], p[1], p[2]);
 
         public static ThemedBoard Build(Transform root)
         {
@@ -458,7 +458,7 @@ namespace MonstersParty.Client
             Transform wheel = null;
             foreach (var p in def.props)
             {
-                var pos = V(p.pos);
+                var pos = ToVector3(p.pos);
                 switch (p.model)
                 {
                     case "ferris_wheel":
@@ -537,14 +537,14 @@ namespace MonstersParty.Client
                 var host = new GameObject("Bridge");
                 host.transform.SetParent(go.transform, false);
                 board.Bridge = host.AddComponent<BridgeView>();
-                board.Bridge.Build(V(def.bridge.hinge), V(def.bridge.end), def.bridge.raisedAngle);
+                board.Bridge.Build(ToVector3(def.bridge.hinge), ToVector3(def.bridge.end), def.bridge.raisedAngle);
             }
 
             foreach (var l in def.lights)
             {
                 var obj = new GameObject("Light");
                 obj.transform.SetParent(go.transform, false);
-                obj.transform.localPosition = V(l.pos);
+                obj.transform.localPosition = ToVector3(l.pos);
                 var light = obj.AddComponent<Light>();
                 light.type = LightType.Point;
                 // If the colour string does not parse, col stays at its default, all zeros, so the
@@ -617,10 +617,8 @@ namespace MonstersParty.Client
         /// <summary>Soft fog banks drifting just above the water.</summary>
         private void Fog()
         {
-            // The name says shader, but this is a material used as the template for each fog
-            // material.
-            var shader = Resources.Load<Material>("TransparentLit");
-            if (shader == null) return;
+            var fogTemplate = Resources.Load<Material>("TransparentLit");
+            if (fogTemplate == null) return;
             var tex = new Texture2D(128, 128, TextureFormat.RGBA32, false);
             tex.wrapMode = TextureWrapMode.Repeat;
             var px = new Color32[128 * 128];
@@ -656,7 +654,7 @@ namespace MonstersParty.Client
                 bank.transform.localRotation = Quaternion.Euler(90f, (float)rnd.NextDouble() * 360f, 0f);
                 float s = 7f + (float)rnd.NextDouble() * 6f;
                 bank.transform.localScale = new Vector3(s, s, 1f);
-                var mat = new Material(shader);
+                var mat = new Material(fogTemplate);
                 mat.SetTexture("_BaseMap", tex);
                 mat.SetColor("_BaseColor", new Color(0.85f, 0.8f, 1f, 0.38f));
                 mat.SetColor("_EmissionColor", new Color(0.12f, 0.1f, 0.18f));

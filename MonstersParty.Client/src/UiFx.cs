@@ -181,7 +181,7 @@ namespace MonstersParty.Client
         bool _hover;
         bool _down;
         float _target = 1f;
-        float _base = 1f;
+        float _factor = 1f;
         Vector3 _baseScale = Vector3.one;
 
         void OnEnable()
@@ -193,7 +193,7 @@ namespace MonstersParty.Client
         }
 
         // Back to rest when hidden, so the next enable does not take a hovered or pressed size as rest.
-        void OnDisable() { transform.localScale = _baseScale; _base = 1f; }
+        void OnDisable() { transform.localScale = _baseScale; _factor = 1f; }
 
         public void OnPointerEnter(PointerEventData e) { _hover = true; }
         /// <summary>
@@ -211,8 +211,8 @@ namespace MonstersParty.Client
             _target = !interactable ? 1f : (_down ? 0.95f : (_hover ? 1.04f : 1f));
             // Frame-rate dependent smoothing; at 60 fps each step covers about 30% of the
             // remaining gap.
-            _base = Mathf.Lerp(_base, _target, Time.unscaledDeltaTime * 18f);
-            transform.localScale = _baseScale * _base;
+            _factor = Mathf.Lerp(_factor, _target, Time.unscaledDeltaTime * 18f);
+            transform.localScale = _baseScale * _factor;
         }
     }
 }

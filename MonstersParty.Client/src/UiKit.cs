@@ -266,18 +266,18 @@ namespace MonstersParty.Client
             var row = Row(parent, height, 10);
             // The wordmark takes priority over the plain "logo" sprite, and each selects its own
             // blink sheet.
-            var hasText = Sprite("logo_slime") != null;
-            var base0 = hasText ? Sprite("logo_slime") : Sprite("logo");
-            if (base0 != null)
+            var hasWordmark = Sprite("logo_slime") != null;
+            var logoSprite = hasWordmark ? Sprite("logo_slime") : Sprite("logo");
+            if (logoSprite != null)
             {
                 var go = new GameObject("Logo", typeof(RectTransform), typeof(Image));
                 go.transform.SetParent(row.transform, false);
                 var img = go.GetComponent<Image>();
-                img.sprite = base0;
+                img.sprite = logoSprite;
                 img.preserveAspect = true;
                 img.raycastTarget = false;
                 // blink animation
-                var blink = Frames(hasText ? "logo_slime_sheet_4x320x120" : "logo_sheet_4x256x64");
+                var blink = Frames(hasWordmark ? "logo_slime_sheet_4x320x120" : "logo_sheet_4x256x64");
                 if (blink.Length > 0)
                 {
                     var anim = go.AddComponent<SpriteAnimator>();
@@ -313,9 +313,9 @@ namespace MonstersParty.Client
             t.verticalOverflow = VerticalWrapMode.Overflow;
             t.raycastTarget = false;
             // outline keeps text readable over any painted background
-            var outline = go.AddComponent<Shadow>();
-            outline.effectColor = new Color(0f, 0f, 0f, 0.8f);
-            outline.effectDistance = new Vector2(1.5f, -1.5f);
+            var shadow = go.AddComponent<Shadow>();
+            shadow.effectColor = new Color(0f, 0f, 0f, 0.8f);
+            shadow.effectDistance = new Vector2(1.5f, -1.5f);
             return t;
         }
 
