@@ -22,20 +22,20 @@ namespace MonstersParty.Client
             // the view.
             go.transform.localRotation = Quaternion.Euler(-35f, 180f, 0f);
             ButtonProp b = go.AddComponent<ButtonProp>();
-            GameObject be = Props.Spawn("button", go.transform, Vector3.zero, 0.55f, 0f, false);
-            if (be == null)
+            GameObject model = Props.Spawn("button", go.transform, Vector3.zero, 0.55f, 0f, false);
+            if (model == null)
             {
-                be = GameObject.CreatePrimitive(PrimitiveType.Cylinder);
-                be.transform.SetParent(go.transform, false);
-                be.transform.localScale = new Vector3(0.6f, 0.15f, 0.6f);
-                be.GetComponent<Renderer>().material = Materials.Colored(new Color(0.9f, 0.2f, 0.2f), false, -1f);
-                Destroy(be.GetComponent<Collider>());
+                model = GameObject.CreatePrimitive(PrimitiveType.Cylinder);
+                model.transform.SetParent(go.transform, false);
+                model.transform.localScale = new Vector3(0.6f, 0.15f, 0.6f);
+                model.GetComponent<Renderer>().material = Materials.Colored(new Color(0.9f, 0.2f, 0.2f), false, -1f);
+                Destroy(model.GetComponent<Collider>());
             }
             // The whole button model is what moves as the "cap"; the rest position is kept so the
             // offset in Update never drifts.
-            b._cap = be.transform;
-            b._capRest = be.transform.localPosition;
-            b._capScale = be.transform.localScale;
+            b._cap = model.transform;
+            b._capRest = model.transform.localPosition;
+            b._capScale = model.transform.localScale;
             go.SetActive(false);
             return b;
         }

@@ -296,16 +296,16 @@ namespace MonstersParty.Client
             if (_label == null || _board == null) return;
 
             int below = 0;
-            bool isolated = false;
+            bool otherHighlighted = false;
             foreach (var other in _board.Pawns)
             {
                 if (other == this || other.SpaceId != SpaceId) continue;
                 if (other.Slot < Slot) below++;
                 // Any highlighted pawn on the same space hides the labels of the other pawns
                 // there.
-                isolated |= other._highlighted;
+                otherHighlighted |= other._highlighted;
             }
-            bool hidden = isolated && !_highlighted;
+            bool hidden = otherHighlighted && !_highlighted;
 
             var pos = _label.transform.localPosition;
             // A highlighted or hidden label goes back to its base height; otherwise it rises one

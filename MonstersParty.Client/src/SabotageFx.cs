@@ -79,11 +79,11 @@ namespace MonstersParty.Client
             Smoke(victim.transform.position, new Color(0.55f, 0.45f, 0.85f), 8);
 
             Vector3 start = ghoul.transform.position;
-            Vector3 up = victim.transform.position + Vector3.up * 1.1f;
+            Vector3 riseTo = victim.transform.position + Vector3.up * 1.1f;
             for (float k = 0f; k < 1f; k += Time.deltaTime / 0.55f)
             {
                 // Ease-out 1-(1-k)^2: fast out of the ground, slowing as it reaches the star.
-                ghoul.transform.position = Vector3.Lerp(start, up, 1f - (1f - k) * (1f - k));
+                ghoul.transform.position = Vector3.Lerp(start, riseTo, 1f - (1f - k) * (1f - k));
                 ghoul.transform.Rotate(0f, 240f * Time.deltaTime, 0f);
                 yield return null;
             }
@@ -246,7 +246,7 @@ namespace MonstersParty.Client
                 yield return null;
             }
             // both pawns wink out and reappear at each other's spot
-            Vector3 su = user.transform.localScale, st = target.transform.localScale;
+            Vector3 userScale = user.transform.localScale, targetScale = target.transform.localScale;
             Smoke(user.transform.position, new Color(0.3f, 0.85f, 1f), 8);
             Smoke(target.transform.position, new Color(0.3f, 0.85f, 1f), 8);
             // Target shrinks alongside the user; both take 0.25 s, so both are gone when the wait
@@ -261,7 +261,7 @@ namespace MonstersParty.Client
             yield return new WaitForSeconds(0.5f);
             Smoke(user.transform.position, new Color(0.3f, 0.85f, 1f), 8);
             Sfx.Play("pop", 1f, 0.04f, 0.03f);
-            yield return ScaleTo(user.transform, su, 0.22f);
+            yield return ScaleTo(user.transform, userScale, 0.22f);
             if (user.Animated) g.StartCoroutine(user.PlayOnce("Win"));
 
             yield return new WaitForSeconds(0.5f);
@@ -269,7 +269,7 @@ namespace MonstersParty.Client
             yield return new WaitForSeconds(0.5f);
             Smoke(target.transform.position, new Color(0.3f, 0.85f, 1f), 8);
             Sfx.Play("pop", 1f, 0.04f, 0.03f);
-            yield return ScaleTo(target.transform, st, 0.22f);
+            yield return ScaleTo(target.transform, targetScale, 0.22f);
             if (target.Animated) g.StartCoroutine(target.PlayOnce(target.Has("Surprise") ? "Surprise" : "Lose"));
             // totems sink while the light fades
             for (float k = 0f; k < 1f; k += Time.deltaTime / 0.5f)
