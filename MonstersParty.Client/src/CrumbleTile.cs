@@ -50,13 +50,13 @@ namespace MonstersParty.Client
         // 9 bits of slab + a few bright flecks flung up. Client-only cosmetics.
         void Shatter()
         {
-            var mat = Materials.Colored(new Color(0.45f, 0.42f, 0.52f), false, 0f); // must-allow: shatter-fleck material
-            var glow = Materials.Colored(new Color(0.35f, 1f, 0.45f), true, -1f); // must-allow
+            var mat = Materials.Colored(new Color(0.45f, 0.42f, 0.52f), false, 0f);
+            var glow = Materials.Colored(new Color(0.35f, 1f, 0.45f), true, -1f);
             // Every third piece (i = 0, 3, 6) is a small glowing sphere; the rest are grey slabs
             // with random proportions.
             for (int i = 0; i < 9; i++)
             {
-                var shard = GameObject.CreatePrimitive(i % 3 == 0 ? PrimitiveType.Sphere : PrimitiveType.Cube); // must-allow: cosmetic tile-shatter debris
+                var shard = GameObject.CreatePrimitive(i % 3 == 0 ? PrimitiveType.Sphere : PrimitiveType.Cube);
                 // Colliders are removed so the debris is purely visual and never blocks players or
                 // raycasts.
                 Destroy(shard.GetComponent<Collider>());
@@ -97,7 +97,7 @@ namespace MonstersParty.Client
                     // Dust spawns at most once every 0.18s, about 5 to 6 chips per second,
                     // whatever the frame rate.
                     _nextChip = Time.time + 0.18f;
-                    var chip = GameObject.CreatePrimitive(PrimitiveType.Cube); // must-allow: cosmetic tile-shatter debris
+                    var chip = GameObject.CreatePrimitive(PrimitiveType.Cube);
                     Destroy(chip.GetComponent<Collider>());
                     chip.transform.position = transform.position + new Vector3(Random.Range(-0.7f, 0.7f), -0.1f, Random.Range(-0.7f, 0.7f));
                     chip.transform.localScale = Vector3.one * Random.Range(0.08f, 0.16f);
