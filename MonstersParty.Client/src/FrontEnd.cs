@@ -91,6 +91,9 @@ namespace MonstersParty.Client
         /// <summary>Há uma cutscene/banner na tela: o jogo não puxa a rede por cima.</summary>
         public bool Blocking { get; private set; }
 
+        /// <summary>
+        /// Every screen starts hidden; the caller decides which one to show first.
+        /// </summary>
         public void Build(UiController ui, Transform canvas)
         {
             Ui = ui;
@@ -101,7 +104,10 @@ namespace MonstersParty.Client
             _root = UiKit.Rect(go, Vector2.zero, Vector2.one, Vector2.zero, Vector2.zero);
 
             _monster = PlayerPrefs.GetString("mp_monster", Monsters.All[0].Id);
+            // A saved id that is no longer valid is replaced by the first monster, so later
+            // FindIndex calls can find it.
             if (!Monsters.IsValid(_monster)) _monster = Monsters.All[0].Id;
+            // Seats are kept within 2..8 here, the same range SetSeats enforces.
             _seats = Mathf.Clamp(PlayerPrefs.GetInt("mp_seats", Rules.DefaultSeats), 2, Rules.MaxPlayers);
             _turns = PlayerPrefs.GetInt("mp_turns", Rules.DefaultTurns);
             _botLevel = BotLevels.Normalize(PlayerPrefs.GetString("mp_bots", "normal"));
@@ -163,6 +169,9 @@ namespace MonstersParty.Client
             foreach (var s in _screens) s.SetActive(false);
         }
 
+        /// <summary>
+        /// Passing a null anchor releases the camera, and snap is skipped in that case.
+        /// </summary>
         void Show(GameObject screen, string stageMode, Transform cam, bool snap = false)
         {
             HideAll();
@@ -230,6 +239,8 @@ namespace MonstersParty.Client
         {
             Show(_title, "title", _stage.CamTitle, snap: true);
             _leavingTitle = false;
+            // Boot runs once per session; _booted stays set even after the boot is skipped or
+            // destroyed.
             if (!_booted) { _booted = true; StartCoroutine(Boot()); }   // uma vez, na primeira vez
         }
 
@@ -257,6 +268,8 @@ namespace MonstersParty.Client
             art.sprite = logo;
             art.preserveAspect = true;
             art.raycastTarget = false;
+            // With no logo sprite the Image is made fully transparent, so it does not show as a
+            // white rectangle.
             if (logo == null) art.color = new Color(0f, 0f, 0f, 0f);
             var frames = UiKit.Frames("logo_slime_sheet_4x320x120");
             if (frames.Length > 0)
@@ -283,6 +296,8 @@ namespace MonstersParty.Client
             {
                 float e = EaseOutBounce(t);
                 rt.anchoredPosition = new Vector2(0f, Mathf.Lerp(520f, 0f, e));
+                // Squash is applied from t 0.36 to 0.46, which matches the first impact of
+                // EaseOutBounce near t ≈ 0.364.
                 bool bouncing = t > 0.36f && t < 0.46f;
                 rt.localScale = bouncing ? new Vector3(1.12f, 0.86f, 1f) : Vector3.one;
                 if (bouncing && !landed) { landed = true; Sfx.Play("pop", 0.9f, 0.04f, 0.03f); }
@@ -304,6 +319,7 @@ namespace MonstersParty.Client
 
             // sumiço
             const float Fade = 0.45f;
+            // The fade is never skipped by the key, so it always fades out before _boot is freed.
             for (float t = 0f; t < 1f; t += Time.unscaledDeltaTime / Fade)
             {
                 group.alpha = 1f - t;
@@ -414,9 +430,11 @@ namespace MonstersParty.Client
             var netLabel = UiKit.Text(netRow.transform, "Servidor", 18, TextAnchor.MiddleLeft);
             netLabel.gameObject.AddComponent<LayoutElement>().preferredWidth = 150f;
             _optUrl = UiKit.Input(netRow.transform, "oficial (vazio)", NetClient.SavedUrl, 16);
+            // The server URL is only stored when editing ends, not on every keystroke.
             _optUrl.onEndEdit.AddListener(v => NetClient.Url = v);
 
             var back = Big(box.transform, "Voltar", ShowMainMenu, UiKit.ButtonDanger, 24);
+            // Added twice so a two-column nav has a Back cell in both columns of the last row.
             nav.Add(back);
             nav.Add(back);
             Hint(box.transform, "As opções são salvas na hora.");
@@ -427,6 +445,8 @@ namespace MonstersParty.Client
 
         void SetVolume(float v)
         {
+            // Rounding to tenths removes float drift from repeated ±0.1 steps: 0.7 + 0.1 stays 0.8
+            // and not 0.80000001.
             PlayerPrefs.SetFloat("mp_volume", Mathf.Clamp01(Mathf.Round(v * 10f) / 10f));
             ApplyOptions(false);
         }
@@ -447,6 +467,8 @@ namespace MonstersParty.Client
                 string key = r.width + "x" + r.height;
                 if (seen.Add(key)) list.Add(r);
             }
+            // If no mode survives the filter, 1280x720 is used so the list is never empty and the
+            // index math never divides by zero.
             if (list.Count == 0) list.Add(new Resolution { width = 1280, height = 720 });
             return list.ToArray();
         }
@@ -454,6 +476,8 @@ namespace MonstersParty.Client
         void SetResolution(int index)
         {
             var list = ResList();
+            // Double modulo keeps the index within 0..Length-1 for negative input: index -1 on a
+            // list of 5 becomes 4.
             _resIndex = ((index % list.Length) + list.Length) % list.Length;
             PlayerPrefs.SetString("mp_res", list[_resIndex].width + "x" + list[_resIndex].height);
             ApplyOptions(true);
@@ -464,12 +488,17 @@ namespace MonstersParty.Client
             AudioListener.volume = Volume;
             if (_volText != null) _volText.text = Mathf.RoundToInt(Volume * 100f) + "%";
 
+            // With no saved value, the current fullscreen state is used as the default.
             bool full = PlayerPrefs.GetInt("mp_fullscreen", UnityEngine.Screen.fullScreen ? 1 : 0) == 1;
             if (_fullText != null) _fullText.text = full ? "Sim" : "Não";
 
             var list = ResList();
+            // The saved key must use the same width + "x" + height format as ResList for FindIndex
+            // to match.
             string saved = PlayerPrefs.GetString("mp_res", UnityEngine.Screen.width + "x" + UnityEngine.Screen.height);
             _resIndex = Array.FindIndex(list, r => r.width + "x" + r.height == saved);
+            // If nothing matches, the last entry is used; resolutions are iterated in order and
+            // filtering keeps that order.
             if (_resIndex < 0) _resIndex = list.Length - 1;   // sem salvar: o máximo é o nativo
             if (_resText != null) _resText.text = $"{list[_resIndex].width} × {list[_resIndex].height}";
 
@@ -558,6 +587,8 @@ namespace MonstersParty.Client
             Show(_select, "select", _stage.CamSelect);
             int idx = Array.FindIndex(Monsters.All, m => m.Id == _monster);
             if (idx < 0) idx = 0;
+            // SetItems swaps the nav order for the monster buttons before the saved monster's
+            // button gets focus.
             _select.GetComponent<MenuNav>().SetItems(_selButtons);
             if (EventSystem.current != null) EventSystem.current.SetSelectedGameObject(_selButtons[idx].gameObject);
             HighlightSelect(idx);
@@ -1118,10 +1149,7 @@ namespace MonstersParty.Client
             }
             rt.localScale = Vector3.one;
             yield return new WaitForSeconds(1.1f);
-            // A saved id that is no longer valid is replaced by the first monster, so later
-            // FindIndex calls can find it.
             Vector2 from = rt.anchoredPosition;
-            // Seats are kept within 2..8 here, the same range SetSeats enforces.
             for (float t = 0f; t < 1f; t += Time.unscaledDeltaTime / 0.3f)
             {
                 // Exit speeds up quadratically and covers 600 units up in 0.3 s.
@@ -1135,8 +1163,7 @@ namespace MonstersParty.Client
         {
             if (t <= 0f) return 0f;
             if (t >= 1f) return 1f;
-            // This is 0 at t=0 and 1 at t=1, with decaying overshoots above 1, hence
-            // LerpUnclamped.
+            // This is 0 at t=0 and 1 at t=1, with decaying overshoots above 1.
             return Mathf.Pow(2f, -10f * t) * Mathf.Sin((t * 10f - 0.75f) * (2f * Mathf.PI / 3f)) + 1f;
         }
 
@@ -1188,9 +1215,6 @@ namespace MonstersParty.Client
             _overlayOrder.SetActive(true);
         }
 
-        /// <summary>
-        /// Every screen starts hidden; the caller decides which one to show first.
-        /// </summary>
         public void OnTurn(int turn, int maxTurns)
         {
             // Turn changes can arrive twice, from the snapshot and from the event; only the first
@@ -1203,9 +1227,6 @@ namespace MonstersParty.Client
             ShowTurnBanner(turn, maxTurns);
         }
 
-        /// <summary>
-        /// Passing a null anchor releases the camera, and snap is skipped in that case.
-        /// </summary>
         void ShowTurnBanner(int turn, int maxTurns)
         {
             // From turn 2 on, the turn-order card and the caption are cleared, so they stay up
@@ -1282,8 +1303,6 @@ namespace MonstersParty.Client
             // With s = 1.70158 the curve peaks at about 1.1 near t = 0.6, a roughly 10% overshoot,
             // and ends at exactly 1 when t = 1.
             t = Mathf.Clamp01(t);
-            // Boot runs once per session; _booted stays set even after the boot is skipped or
-            // destroyed.
             const float s = 1.70158f;
             return 1f + (s + 1f) * Mathf.Pow(t - 1f, 3f) + s * Mathf.Pow(t - 1f, 2f);
         }
@@ -1316,8 +1335,6 @@ namespace MonstersParty.Client
             // banner box skips the wait.
             while (wait < 3f && _bannerBox != null && _bannerBox.activeSelf)
             {
-                // With no logo sprite the Image is made fully transparent, so it does not show as
-                // a white rectangle.
                 yield return null;
                 wait += Time.unscaledDeltaTime;
             }
@@ -1352,8 +1369,6 @@ namespace MonstersParty.Client
             }
             rt.localScale = Vector3.one;
             rt.localRotation = Quaternion.identity;
-            // Squash is applied from t 0.36 to 0.46, which matches the first impact of
-            // EaseOutBounce near t ≈ 0.364.
             for (t2 = 0f; t2 < seconds; t2 += Time.unscaledDeltaTime)
             {
                 rt.anchoredPosition = new Vector2(0f, 90f + Mathf.Sin(t2 * 6f) * 4f);
@@ -1377,7 +1392,6 @@ namespace MonstersParty.Client
         void BuildResults()
         {
             _results = Screen("Results");
-            // The fade is never skipped by the key, so it always fades out before _boot is freed.
             _resultsBox = UiKit.Panel(_results.transform, "Top", UiKit.PanelColor, true, "titlebar");
             UiKit.Place(_resultsBox, new Vector2(0.5f, 1f), new Vector2(0f, -16f), new Vector2(640f, 96f));
             UiKit.VList(_resultsBox, 0f, 8);
@@ -1498,13 +1512,9 @@ namespace MonstersParty.Client
                     int idx = s.Ranking.IndexOf(id);
                     if (idx >= 0 && idx < podium.Count) StartCoroutine(podium[idx].PlayOnce("Jump", "Idle"));
                     if (starTexts.TryGetValue(id, out var t)) { starsNow[id]++; t.text = starsNow[id].ToString();
-                                                                // The server URL is only stored when editing ends,
-                                                                // not on every keystroke.
                                                                 t.color = UiKit.Accent;
                                                                 StartCoroutine(Punch(t.transform)); }
                     Sfx.Play("star", 0.8f, 0.04f, 0.03f);
-                    // Added twice so a two-column nav has a Back cell in both columns of the last
-                    // row.
                     yield return new WaitForSeconds(0.25f);
                 }
                 // cartão sai deslizando para cima
@@ -1517,8 +1527,6 @@ namespace MonstersParty.Client
             // o vencedor fica comemorando no pódio
             var winner = s.Players.FirstOrDefault(p => p.Id == s.Ranking[0]);
             _resultsTitle.text = "VENCEDOR: " + (winner?.Name ?? "?").ToUpperInvariant();
-            // Rounding to tenths removes float drift from repeated ±0.1 steps: 0.7 + 0.1 stays 0.8
-            // and not 0.80000001.
             _resultsSub.text = winner == null ? "" : $"{winner.Stars} estrelas · {winner.Coins} moedas"
                                + (winner.Id == myId ? "  —  é você!" : "");
             Sfx.Play("fanfare", 1f, 0.04f, 0.03f);
@@ -1541,8 +1549,6 @@ namespace MonstersParty.Client
         {
             var sp = UiKit.Sprite("bonus_" + kind);
             if (sp == null) return null;
-            // If no mode survives the filter, 1280x720 is used so the list is never empty and the
-            // index math never divides by zero.
             var go = new GameObject("BonusCard", typeof(RectTransform), typeof(Image));
             go.transform.SetParent(_results.transform, false);
             var img = go.GetComponent<Image>();
@@ -1550,8 +1556,6 @@ namespace MonstersParty.Client
             img.preserveAspect = true;
             img.raycastTarget = false;
             var rt = (RectTransform)go.transform;
-            // Double modulo keeps the index within 0..Length-1 for negative input: index -1 on a
-            // list of 5 becomes 4.
             rt.anchorMin = rt.anchorMax = rt.pivot = new Vector2(0.5f, 0.5f);
             rt.sizeDelta = new Vector2(sp.rect.width, sp.rect.height) * 2.6f;
             StartCoroutine(SlideIn(rt));
@@ -1562,17 +1566,12 @@ namespace MonstersParty.Client
         {
             Vector2 from = new Vector2(900f, 30f);   // entra pela direita
             Vector2 to = new Vector2(260f, 30f);
-            // With no saved value, the current fullscreen state is used as the default.
             for (float t = 0f; t < 1f && rt != null; t += Time.unscaledDeltaTime / 0.45f)
             {
                 rt.anchoredPosition = Vector2.LerpUnclamped(from, to, EaseOutBack(t));
                 rt.localRotation = Quaternion.Euler(0f, 0f, (1f - t) * 25f);
-                // The saved key must use the same width + "x" + height format as ResList for
-                // FindIndex to match.
                 yield return null;
             }
-            // If nothing matches, the last entry is used; resolutions are iterated in order and
-            // filtering keeps that order.
             if (rt == null) yield break;
             rt.anchoredPosition = to;
             rt.localRotation = Quaternion.identity;
@@ -1664,8 +1663,6 @@ namespace MonstersParty.Client
             if (_select != null && _select.activeSelf && EventSystem.current != null)
             {
                 var sel = EventSystem.current.currentSelectedGameObject;
-                // SetItems swaps the nav order for the monster buttons before the saved monster's
-                // button gets focus.
                 if (sel != null)
                 {
                     int idx = _selButtons.FindIndex(b => b.gameObject == sel);
