@@ -6,7 +6,7 @@ using Xunit;
 
 namespace MonstersParty.Tests
 {
-    // Jobs 1-2: boot, title and menus, from Bootstrap as the player starts it.
+    // Boot, title and menus, from Bootstrap as the player starts it.
     public class MenuTests
     {
         [Fact]
@@ -53,7 +53,7 @@ namespace MonstersParty.Tests
     using UnityEngine.InputSystem;
     using Xunit;
 
-    // Jobs 3-7: options, monster choice, creating and joining a party, the lobby.
+    // Options, monster choice, creating and joining a party, the lobby.
     public class FrontEndTests
     {
         [Fact]
@@ -192,7 +192,7 @@ namespace MonstersParty.Tests
     using UnityEngine.InputSystem;
     using Xunit;
 
-    // Jobs 8-14: the board game, played against a bot.
+    // The board game, played against a bot.
     public class BoardTests
     {
         // Puts the player on a space (with any other change) and rolls the die the test chose.
@@ -316,7 +316,7 @@ namespace MonstersParty.Tests
         }
     }
 
-    // Job 13: the items, each used before rolling.
+    // The items, each used before rolling.
     public class ItemTests
     {
         // Gives the player the item (and the rival what the case needs), then uses it from its button.
@@ -404,7 +404,7 @@ namespace MonstersParty.Tests
     using UnityEngine.InputSystem;
     using Xunit;
 
-    // Jobs 15-17: minigames, the end of the party, errors and disconnects.
+    // Minigames, the end of the party, errors and disconnects.
     public class PartyTests
     {
         [Theory]

@@ -11,10 +11,10 @@ using Xunit;
 
 namespace MonstersParty.Tests
 {
-    // Jobs 18-21: session resume, server address, demo, sound.
+    // Session resume, server address, demo, sound.
     public class SessionTests
     {
-        // Job 18: the token from welcome is saved and sent on the next hello: the same player id comes back.
+        // The token from welcome is saved and sent on the next hello: the same player id comes back.
         [Fact]
         public void TokenIsSavedAndResumesTheSession()
         {
@@ -32,7 +32,7 @@ namespace MonstersParty.Tests
             Assert.Equal(id, p.MyId);
         }
 
-        // Job 19: -server (unset here), then the saved address, then server.txt beside the player, else the online one.
+        // -server (unset here), then the saved address, then server.txt beside the player, else the online one.
         [Fact]
         public void ServerAddressComesFromSavedThenServerTxtThenOnline()
         {
@@ -66,7 +66,7 @@ namespace MonstersParty.Tests
             Assert.Equal(p.Url, NetClient.Url);
         }
 
-        // Job 20: the server and two demo players as processes, as the README runs them, play a party to its end.
+        // The server and two demo players as processes, as the README runs them, play a party to its end.
         [Fact]
         public void DemoHostAndJoinPlayAWholeParty()
         {
@@ -105,7 +105,7 @@ namespace MonstersParty.Tests
             }
         }
 
-        // Job 21: the effects are synthesized into clips with samples and played through the AudioSource.
+        // The effects are synthesized into clips with samples and played through the AudioSource.
         [Fact]
         public void MenuSoundsAreSynthesizedAndPlayed()
         {

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace MonstersParty.Tests
 {
-    // Jobs 22–24: the shared library's public calls.
+    // The shared library's public calls.
     public class SharedTests
     {
         [Fact]
