@@ -127,7 +127,7 @@ namespace MonstersParty.Client
                 // The rotation varies per space id so repeated props don't look identical; id 3
                 // gives 111 degrees.
                 var tileGo = Props.Spawn("tile", transform, pos, TileRadius,
-                                         (sp.Id * 37) % 360, snap: true);
+                                         (sp.Id * 37) % 360, collider: true);
 
                 Renderer rend;
                 if (tileGo != null)
@@ -212,8 +212,8 @@ namespace MonstersParty.Client
                 if (sp.Type == SpaceType.Boss && tileGo.GetComponent<Renderer>() == null && rend == null)
                     Decor(tileGo.transform, PrimitiveType.Cube, new Color(0.5f, 0.1f, 0.6f), 1.1f);
 
-                // Arrow spaces are left without the emissive lift; only materials named Tile, not
-                // Tile_Rim, are tinted.
+                // Blue and red spaces are left without the emissive lift; only materials named
+                // Tile, not Tile_Rim, are tinted.
                 if (sp.Type != SpaceType.Blue && sp.Type != SpaceType.Red && rend != null)
                 {
                     // Lift the type colour just enough to pop, but KEEP the prop's own texture —
@@ -274,7 +274,7 @@ namespace MonstersParty.Client
 
             // The 'star' prop. Fall back to a gold sphere if it isn't loaded.
             var prop = Props.Spawn("star", pivot.transform, new Vector3(0, -0.5f, 0),
-                                   0.8f, 0f, snap: false);
+                                   0.8f, 0f, collider: false);
             if (prop == null)
             {
                 var m = GameObject.CreatePrimitive(PrimitiveType.Sphere);
@@ -320,7 +320,7 @@ namespace MonstersParty.Client
 
         GameObject Prop(string name, Vector3 pos, float scale, float yaw)
         {
-            return Props.Spawn(name, transform, pos, scale, yaw, snap: false);
+            return Props.Spawn(name, transform, pos, scale, yaw, collider: false);
         }
 
         static float Yaw(Vector3 dir)

@@ -28,12 +28,11 @@ namespace MonstersParty.Client
 
         /// <summary>
         /// Instancia um enfeite como filho de <paramref name="parent"/>.
-        /// Sem collider por padrão; snap alinha o giro a um quarto de volta.
+        /// Sem collider por padrão.
         /// </summary>
         public static GameObject Spawn(string name, Transform parent, Vector3 localPos,
-                                       float scale = 1f, float yaw = 0f, bool collider = false, bool snap = false)
+                                       float scale = 1f, float yaw = 0f, bool collider = false)
         {
-            if (snap) yaw = Mathf.Round(yaw / 90f) * 90f;
             var prefab = Load(name);
             if (prefab == null) return null;
             // worldPositionStays false makes localPos, yaw and scale below be relative to parent.
