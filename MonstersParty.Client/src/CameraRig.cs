@@ -31,8 +31,8 @@ namespace MonstersParty.Client
             if (_shakeAmp <= 0f) return;
             _shakeT += Time.deltaTime;
             // Falloff runs from 1 to 0 over the duration and is squared below, so the shake fades
-            // quickly at the end. A zero duration makes this NaN and the clamp gives 0, which ends
-            // the shake.
+            // quickly at the end. A zero duration makes this -infinity and the clamp gives 0, which
+            // ends the shake.
             float k = Mathf.Clamp01(1f - _shakeT / _shakeDur);
             if (k <= 0f) { _shakeAmp = 0f; return; }
             // Two Perlin samples taken along separate axes give independent sideways and vertical

@@ -55,7 +55,7 @@ namespace MonstersParty.Client
             return s;
         }
 
-        /// <summary>Chamado pelo GameClient em todo ApplySnapshot. m==null/inativo => esconde.</summary>
+        /// <summary>Chamado pelo GameClient em todo ShowMinigameAll. m==null/inativo => esconde.</summary>
         public void Show(MinigameSnapshot m, GameSnapshot snapshot, string myId)
         {
             if (m != null && !Active) Debug.Log($"[stage] Show {m.Id} fase={m.Phase} atores={m.Actors.Count} itens={m.Items.Count} raio={m.ArenaRadius}");
@@ -187,8 +187,8 @@ namespace MonstersParty.Client
             const int candles = 6;
             for (int i = 0; i < candles; i++)
             {
-                // The half-step offset puts the six candles at 30°, 90° and so on, between the
-                // cardinal directions.
+                // The half-step offset puts the six candles at 30°, 90° and so on, not at 0°, 60°
+                // and so on.
                 float a3 = (i + 0.5f) / candles * Mathf.PI * 2f;
                 var cg = new GameObject("Candle", typeof(Light)); cg.transform.SetParent(_root, false);
                 cg.transform.localPosition = new Vector3(Mathf.Cos(a3), 0f, Mathf.Sin(a3)) * (radius + 0.2f) + Vector3.up * 0.7f;

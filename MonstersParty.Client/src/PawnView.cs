@@ -182,8 +182,8 @@ namespace MonstersParty.Client
                 // because LookRotation of a zero vector is not valid.
                 Quaternion want = dir.sqrMagnitude > 0.001f ? Quaternion.LookRotation(dir) : transform.rotation;
                 float dist = dir.magnitude;
-                // Step time grows with distance but is clamped: a step of 1 unit takes 0.26 s (the
-                // floor), one of 1.7 units 0.5 s, and anything past 2.04 units 0.6 s.
+                // Step time grows with distance but is clamped: a step under 0.88 units takes 0.26 s
+                // (the floor), one of 1.7 units 0.5 s, and anything past 2.04 units 0.6 s.
                 float stepTime = Mathf.Clamp(dist / 3.4f, 0.26f, 0.6f);
                 float t = 0f;
                 while (t < 1f)
